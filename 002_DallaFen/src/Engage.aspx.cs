@@ -293,7 +293,7 @@ namespace DallaFen
                                 string profileImageUrl = "";
                                 //Get Access Token Login / Password
                                 if (string.IsNullOrEmpty(graphAccessToken))
-                                    Utils.GetAccessToken(clientId, userName, password, ref graphAccessToken, ref errMsg, "");
+                                    Utils.GetAccessToken(clientId, userName, password, out graphAccessToken, out errMsg, "");
 
                                 Dictionary<string, string> _graphHeaders = new Dictionary<string, string>() { { "Authorization", $"Bearer {graphAccessToken}" } };
                                 // The file is saved as "{messageId}_{name}" under the current

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 using System.Net;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace DallaFen
@@ -63,6 +64,18 @@ namespace DallaFen
                 Result = false;
             }
             return Result;
+        }
+
+        /// <summary>
+        /// The image URL of an attachment (media.image.src) and a file name from it; an image
+        /// type outside validExtensions gives empty values, so nothing is downloaded.
+        /// </summary>
+        private void GetAttachmentURL(dynamic attachment, out string imagePath, out string fileName)
+        {
+            string src = attachment.media == null || attachment.media.image == null ? "" : (string)attachment.media.image.src;
+            bool isValid = validExtensions.Split(',').Contains(Utils.GetFileExtensionFromUrl(src).TrimStart('.').ToLower());
+            imagePath = isValid ? src : "";
+            fileName = isValid ? Utils.GetFilenameFromUrl(src) : "";
         }
 
     }

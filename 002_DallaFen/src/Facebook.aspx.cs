@@ -10,19 +10,6 @@ namespace DallaFen
 {
   public partial class Facebook : System.Web.UI.Page, System.Web.SessionState.IRequiresSessionState
   {
-    protected System.Web.Profile.DefaultProfile Profile
-    {
-      get { return (System.Web.Profile.DefaultProfile)Context.Profile; }
-    }
-
-    protected System.Web.HttpApplication ApplicationInstance
-    {
-      get
-      {
-        return Context.ApplicationInstance;
-      }
-    }
-
     string AuthUrl = "https://graph.facebook.com/oauth/access_token";
     string baseFacebookURL = "https://graph.facebook.com/v20.0/";
     string fbFields = "id,message,actions,full_picture,shares,created_time,from,message_tags,permalink_url,updated_time,attachments";

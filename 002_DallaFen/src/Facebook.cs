@@ -81,7 +81,7 @@ namespace DallaFen
                                     DateTime createdTime = Convert.ToDateTime(post.created_time);
                                     // Posts past FeedLimit are still enumerated but skipped;
                                     // itemId counts kept items from 1.
-                                    if (itemId <= this.FeedLimit)
+                                    if (itemId <= FeedLimit)
                                     {
                                         string imagePath = "";
                                         string logName = "";
@@ -93,7 +93,7 @@ namespace DallaFen
                                             // image.
                                             GetAttachmentURL(post.attachments.data[0], out imagePath, out logName);
 
-                                            if (Utils.DownloadFile(imagePath, logName, path, out errorMsg))
+                                            if (Utils.DownloadFile(imagePath, logName, path, ref errorMsg))
                                             {
                                                 // The URL is set only when the download succeeds, so
                                                 // a failed image leaves an empty AttachmentURL

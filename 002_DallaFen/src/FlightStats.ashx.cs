@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace DallaFen
 {
-    public class FlightStats : Page, IRequiresSessionState
+    public class FlightStatsHandler : Page, IRequiresSessionState
     {
         /// <summary>
         /// errMsg is an instance field that holds the latest message from validation, the request,

@@ -170,7 +170,7 @@ namespace DallaFen
                                 // Files whose URL has no extension are saved as .png.
                                 fileExtension = ".png";
                             }
-                            if (Utils.DownloadFile(mediaURL, feed.Id + fileExtension, filePath, out errMsg))
+                            if (Utils.DownloadFile(mediaURL, feed.Id + fileExtension, filePath, ref errMsg))
                             {
                                 // The local path is set only when the download succeeds. Otherwise
                                 // the item keeps the remote media URL.

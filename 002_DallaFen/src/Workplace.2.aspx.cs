@@ -31,6 +31,17 @@ namespace DallaFen
             // The comparison ignores case, so paths differing only in letter case count as inside.
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
+        /// <summary>
+        /// The image URL of an attachment (media.image.src) and a file name from it; an image
+        /// type outside validExtensions gives empty values, so nothing is downloaded.
+        /// </summary>
+        private void GetAttachmentURL(dynamic attachment, out string imagePath, out string fileName)
+        {
+            string src = attachment.media == null || attachment.media.image == null ? "" : (string)attachment.media.image.src;
+            bool isValid = validExtensions.Split(',').Contains(Utils.GetFileExtensionFromUrl(src).TrimStart('.').ToLower());
+            imagePath = isValid ? src : "";
+            fileName = isValid ? Utils.GetFilenameFromUrl(src) : "";
+        }
         private Dictionary<string, object> GetFeeds(HttpRequest Request, Dictionary<string, object> result)
         {
             try
@@ -102,7 +113,7 @@ namespace DallaFen
                                             // failed download leaves AttachmentURL empty rather
                                             // than failing the feed.
                                             GetAttachmentURL(feed.attachments["data"][0], out localFilePath, out filename);
-                                            if (Utils.DownloadFile(localFilePath, filename, path, out errorMsg))
+                                            if (Utils.DownloadFile(localFilePath, filename, path, ref errorMsg))
                                             {
                                                 attachmentURL = DataFeedPath + "/" + filename;
                                             }

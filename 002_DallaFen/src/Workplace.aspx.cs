@@ -6,12 +6,9 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
 using System.Linq;
-using Utility;
-using DataAccess;
 using System.Configuration;
 using System.Security.Policy;
 using System.Net.Http.Headers;
-using PuppeteerSharp;
 using System.Web.UI.WebControls;
 using System.Security.Cryptography.X509Certificates;
 
@@ -19,11 +16,6 @@ namespace DallaFen
 {
     public partial class Workplace : Page, System.Web.SessionState.IRequiresSessionState
     {
-        /// <summary>
-        /// Never assigned in this class, so the "refresh" value sent with the fields answer is 0
-        /// unless other code sets it; being static, it is shared by every request.
-        /// </summary>
-        public static int MinRefresh;
         private string baseWorkPlaceURL = "https://graph.workplace.com/";
         private string wpFields = $"id,message,full_picture,picture,created_time,from,message_tags,permalink_url,updated_time,icon,link,name,object_id,properties,formatting,attachments,actions";
         private string errorMsg = "";

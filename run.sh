@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Serves the connectors on http://127.0.0.1:8080 in the foreground (Ctrl-C stops everything):
+# nginx in front of fastcgi-mono-server4, which runs the site in web/.
+set -e
+cd "$(dirname "$0")"
+root="$PWD"
+if [ ! -f web/bin/DallaFen.dll ] || [ -n "$(find 001_DallaFen 002_DallaFen stubs web -name '*.cs*' -newer web/bin/DallaFen.dll)" ]; then
+    dotnet build web/DallaFen.csproj
+fi
+mkdir -p data /tmp/dallafen-nginx
+nginx -p "$root/" -c conf/nginx.conf -g "daemon off;" &
+cd web
+exec fastcgi-mono-server4 /applications=/:"$root/web" /socket=tcp:127.0.0.1:9000

@@ -1,0 +1,94 @@
+// Stand-in for the Power BI .NET SDK (Microsoft.PowerBI.Api), which the package registry does not
+// serve. It holds only the members that PowerBI.aspx.cs calls, and makes the same REST calls.
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.PowerBI.Api.Models;
+using Microsoft.Rest;
+using Newtonsoft.Json;
+
+namespace Microsoft.PowerBI.Api
+{
+    public class PowerBIClient : IDisposable
+    {
+        readonly HttpClient http = new HttpClient();
+        readonly Uri baseUri;
+        readonly ServiceClientCredentials credentials;
+
+        public PowerBIClient(Uri baseUri, ServiceClientCredentials credentials)
+        {
+            this.baseUri = baseUri;
+            this.credentials = credentials;
+            Reports = new ReportsOperations(this);
+            Dashboards = new DashboardsOperations(this);
+        }
+
+        public ReportsOperations Reports { get; }
+        public DashboardsOperations Dashboards { get; }
+
+        internal async Task<T> SendAsync<T>(HttpMethod method, string path, object body = null)
+        {
+            var request = new HttpRequestMessage(method, new Uri(baseUri, path));
+            if (body != null)
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            await credentials.ProcessHttpRequestAsync(request, default).ConfigureAwait(false);
+            var response = await http.SendAsync(request).ConfigureAwait(false);
+            string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+                throw new HttpOperationException("Operation returned an invalid status code '" + response.StatusCode + "'");
+            return JsonConvert.DeserializeObject<T>(text);
+        }
+
+        public void Dispose() => http.Dispose();
+    }
+
+    public class ReportsOperations
+    {
+        readonly PowerBIClient client;
+        internal ReportsOperations(PowerBIClient client) => this.client = client;
+
+        public Task<Report> GetReportInGroupAsync(Guid groupId, Guid reportId) =>
+            client.SendAsync<Report>(HttpMethod.Get, $"v1.0/myorg/groups/{groupId}/reports/{reportId}");
+
+        public Task<EmbedToken> GenerateTokenInGroupAsync(Guid groupId, Guid reportId, GenerateTokenRequest request) =>
+            client.SendAsync<EmbedToken>(HttpMethod.Post, $"v1.0/myorg/groups/{groupId}/reports/{reportId}/GenerateToken", request);
+    }
+
+    public class DashboardsOperations
+    {
+        readonly PowerBIClient client;
+        internal DashboardsOperations(PowerBIClient client) => this.client = client;
+
+        public Task<Dashboard> GetDashboardInGroupAsync(Guid groupId, Guid dashboardId) =>
+            client.SendAsync<Dashboard>(HttpMethod.Get, $"v1.0/myorg/groups/{groupId}/dashboards/{dashboardId}");
+
+        public Task<EmbedToken> GenerateTokenInGroupAsync(Guid groupId, Guid dashboardId, GenerateTokenRequest request) =>
+            client.SendAsync<EmbedToken>(HttpMethod.Post, $"v1.0/myorg/groups/{groupId}/dashboards/{dashboardId}/GenerateToken", request);
+    }
+}
+
+namespace Microsoft.PowerBI.Api.Models
+{
+    public class GenerateTokenRequest
+    {
+        public GenerateTokenRequest(string accessLevel = null) => AccessLevel = accessLevel;
+        [JsonProperty("accessLevel")] public string AccessLevel { get; set; }
+    }
+
+    public class EmbedToken
+    {
+        [JsonProperty("token")] public string Token { get; set; }
+        [JsonProperty("expiration")] public DateTime Expiration { get; set; }
+    }
+
+    public class Report
+    {
+        [JsonProperty("embedUrl")] public string EmbedUrl { get; set; }
+    }
+
+    public class Dashboard
+    {
+        [JsonProperty("embedUrl")] public string EmbedUrl { get; set; }
+    }
+}
