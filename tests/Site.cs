@@ -18,4 +18,23 @@ static class Site
         var answer = await client.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
         return JsonNode.Parse(await answer.Content.ReadAsStringAsync()).AsObject();
     }
+
+    /// <summary>Posts the body again with the answer's lastTime, as a screen polls.</summary>
+    public static Task<JsonObject> PostAgain(string path, JsonObject body, JsonObject answer)
+    {
+        body["lastTime"] = (string)answer["lastTime"];
+        return Post(path, body);
+    }
+
+    /// <summary>The file that a feed path such as "BRILAREN_CONTENT/Connectors/Monday/x.png" names
+    /// under the site's DataPath (data/ beside web/, where folder names keep their backslashes).</summary>
+    public static bool HasDataFile(string feedPath, string folder = null)
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "run.sh")))
+            root = root.Parent;
+        var parts = feedPath.Split('/');
+        folder ??= @"Connectors\" + parts[2];
+        return File.Exists(Path.Combine(root.FullName, "data", folder, string.Join("/", parts.Skip(3))));
+    }
 }

@@ -1,0 +1,1 @@
+# Stand-ins of the outside services, one module a host; see stubs/standin.py.
