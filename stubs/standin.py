@@ -32,6 +32,9 @@ SERVICES = {
     "api.flightstats.com": "flightstats",
     "api.opentransportdata.swiss": "ojp",
     "api.monday.com": "monday",
+    "graph.facebook.com": "facebook",
+    "graph.workplace.com": "workplace",
+    "api.twitter.com": "twitter",
 }
 TODAY = datetime.date.today()
 
@@ -103,7 +106,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         length = int(self.headers.get("Content-Length") or 0)
         body = self.rfile.read(length) if length else b""
         request = Request(host, self.command, target, self.headers, body)
-        if request.path.lower().endswith((".png", ".jpg", ".jpeg")):
+        if request.path.lower().endswith((".png", ".jpg", ".jpeg", ".gif")) or request.path.startswith("/media/"):
             status, kind, answer = 200, "image/png", png()
         elif host in SERVICES:
             status, kind, answer = importlib.import_module("services." + SERVICES[host]).handle(request)

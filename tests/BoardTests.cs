@@ -16,7 +16,7 @@ public class BoardTests
         var items = answer["items"].AsArray();
         Assert.Equal(["LH 1191", "LX 318", "LX 1612"], items.Select(i => (string)i["flightNumber"]));
         Assert.Equal("BRILAREN_CONTENT/Connectors/FlightStats/Swiss.png", (string)items[1]["airlineLogoUrlPng"]);
-        Assert.True(Site.HasDataFile("BRILAREN_CONTENT/Connectors/FlightStats/Swiss.png"));
+        Assert.True(Site.HasDataFile(@"Connectors\FlightStats", "Swiss.png"));
         Assert.Equal("N/A", (string)items[0]["terminal"]);
         Assert.Equal("true", (string)(await Site.PostAgain("FlightStats.aspx", Flights("Departures"), answer))["noChanges"]);
     }
@@ -65,7 +65,7 @@ public class BoardTests
         Assert.Equal("Working on it", (string)first["Status"]);
         Assert.Equal("Marc Weber", (string)first["Last Updater"]);
         Assert.Equal("true", (string)answer["items"][1]["Checked"]);
-        Assert.True(Site.HasDataFile((string)first["Status_status_path"]));
+        Assert.True(Site.HasDataFile(@"Connectors\Monday", "fdab3d.png"));
         Assert.Equal("true", (string)(await Site.PostAgain("Monday.aspx", Board("This week"), answer))["noChanges"]);
     }
 

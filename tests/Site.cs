@@ -26,15 +26,13 @@ static class Site
         return Post(path, body);
     }
 
-    /// <summary>The file that a feed path such as "BRILAREN_CONTENT/Connectors/Monday/x.png" names
-    /// under the site's DataPath (data/ beside web/, where folder names keep their backslashes).</summary>
-    public static bool HasDataFile(string feedPath, string folder = null)
+    /// <summary>Whether the site saved a file in a folder of its DataPath (data/ beside web/); the
+    /// site's folder names keep their backslashes, such as "Connectors\Monday".</summary>
+    public static bool HasDataFile(string folder, string file)
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "run.sh")))
             root = root.Parent;
-        var parts = feedPath.Split('/');
-        folder ??= @"Connectors\" + parts[2];
-        return File.Exists(Path.Combine(root.FullName, "data", folder, string.Join("/", parts.Skip(3))));
+        return File.Exists(Path.Combine(root.FullName, "data", folder, file));
     }
 }
