@@ -35,15 +35,21 @@ SERVICES = {
     "graph.facebook.com": "facebook",
     "graph.workplace.com": "workplace",
     "api.twitter.com": "twitter",
+    "login.microsoftonline.com": "microsoft_login",
+    "graph.microsoft.com": "graph",
+    "www.yammer.com": "yammer",
 }
 TODAY = datetime.date.today()
 
 
 def load_data(name):
-    """The data file stubs/data/NAME.json, with {today}, {today+N} and {today-N} made into dates."""
+    """The data file stubs/data/NAME.json, with {today}, {today+N} and {today-N} made into dates and
+    {weekday+N} into the lower-case name of that day's weekday."""
     with open(os.path.join(HERE, "data", name + ".json"), encoding="utf-8") as f:
         text = f.read()
-    text = re.sub(r"\{today([+-]\d+)?\}", lambda m: (TODAY + datetime.timedelta(days=int(m.group(1) or 0))).isoformat(), text)
+    day = lambda m: TODAY + datetime.timedelta(days=int(m.group(1) or 0))
+    text = re.sub(r"\{today([+-]\d+)?\}", lambda m: day(m).isoformat(), text)
+    text = re.sub(r"\{weekday([+-]\d+)?\}", lambda m: day(m).strftime("%A").lower(), text)
     return json.loads(text)
 
 
