@@ -38,6 +38,8 @@ SERVICES = {
     "login.microsoftonline.com": "microsoft_login",
     "graph.microsoft.com": "graph",
     "www.yammer.com": "yammer",
+    "www.googleapis.com": "google",
+    "sheets.googleapis.com": "google",
 }
 TODAY = datetime.date.today()
 

@@ -26,13 +26,16 @@ static class Site
         return Post(path, body);
     }
 
-    /// <summary>Whether the site saved a file in a folder of its DataPath (data/ beside web/); the
-    /// site's folder names keep their backslashes, such as "Connectors\Monday".</summary>
-    public static bool HasDataFile(string folder, string file)
+    /// <summary>The repository's root folder, which holds run.sh.</summary>
+    public static string Root()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "run.sh")))
             root = root.Parent;
-        return File.Exists(Path.Combine(root.FullName, "data", folder, file));
+        return root.FullName;
     }
+
+    /// <summary>Whether the site saved a file in a folder of its DataPath (data/ beside web/); the
+    /// site's folder names keep their backslashes, such as "Connectors\Monday".</summary>
+    public static bool HasDataFile(string folder, string file) => File.Exists(Path.Combine(Root(), "data", folder, file));
 }
