@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
-# Builds, starts ./run.sh in the background, runs the tests against it, then stops it.
+# Builds, starts ./run.sh in the background with an empty data/ folder, runs the tests against it,
+# then stops it.
 cd "$(dirname "$0")"
 dotnet build web/DallaFen.csproj || exit 1
+rm -rf data
 setsid ./run.sh > /tmp/dallafen-run.log 2>&1 &
 pid=$!
 trap 'kill -- -$pid 2>/dev/null' EXIT

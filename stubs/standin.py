@@ -40,6 +40,7 @@ SERVICES = {
     "www.yammer.com": "yammer",
     "www.googleapis.com": "google",
     "sheets.googleapis.com": "google",
+    "api.powerbi.com": "powerbi",
 }
 TODAY = datetime.date.today()
 

@@ -128,10 +128,9 @@ namespace DallaFen
                             if (authArray.Length >= 4)
                             {
                                 authToken = CryptoUtils.Decrypt(authArray[3].Split('(')[0]);
-                                // Only the branch where the stored token is reported expired
-                                // reuses it; otherwise a fresh token is requested with the stored
-                                // credentials below.
-                                if (Utils.IsTokenExpired(authToken))
+                                // The stored token is reused while it has not expired; otherwise
+                                // a fresh token is requested with the stored credentials below.
+                                if (!Utils.IsTokenExpired(authToken))
                                 {
                                     return GetReportById(authToken, rGroupID, items, reportId, lastModifiedTime, isPaginatedReportFlag, powerBiURL, (string)data.lastTime, out status, out statusMessage);
                                 }
