@@ -3,6 +3,10 @@
 # then stops it.
 cd "$(dirname "$0")"
 dotnet build web/DallaFen.csproj || exit 1
+if curl -s -o /dev/null http://127.0.0.1:8080/; then
+    echo "Something already serves 127.0.0.1:8080: stop it first." >&2
+    exit 1
+fi
 rm -rf data
 setsid ./run.sh > /tmp/dallafen-run.log 2>&1 &
 pid=$!
