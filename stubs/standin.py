@@ -140,7 +140,8 @@ def make_certificates():
     os.makedirs(CERTS, exist_ok=True)
     run = lambda *args: subprocess.run(["openssl", *args], cwd=CERTS, check=True, capture_output=True)
     if not os.path.exists(os.path.join(CERTS, "ca.crt")):
-        run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=Stand-in CA",
+        # A name of its own, so that the CA of another checkout, trusted before, is never taken for it.
+        run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=Stand-in CA " + os.urandom(6).hex(),
             "-keyout", "ca.key", "-out", "ca.crt")
     extensions = "subjectAltName=" + ",".join("DNS:" + h for h in SERVICES) + "\nextendedKeyUsage=serverAuth\n"
     path = os.path.join(CERTS, "ext.cnf")
