@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 using System.Net;
-using System.Linq;
 using Newtonsoft.Json;
 
 namespace DallaFen
@@ -72,10 +71,7 @@ namespace DallaFen
         /// </summary>
         private void GetAttachmentURL(dynamic attachment, out string imagePath, out string fileName)
         {
-            string src = attachment.media == null || attachment.media.image == null ? "" : (string)attachment.media.image.src;
-            bool isValid = validExtensions.Split(',').Contains(Utils.GetFileExtensionFromUrl(src).TrimStart('.').ToLower());
-            imagePath = isValid ? src : "";
-            fileName = isValid ? Utils.GetFilenameFromUrl(src) : "";
+            Utils.GetAttachmentImage(attachment, validExtensions, out imagePath, out fileName);
         }
 
     }

@@ -113,6 +113,18 @@ namespace DallaFen
         }
 
         /// <summary>
+        /// The image URL of a Graph post attachment (media.image.src) and a file name from it; an
+        /// image type outside validExtensions gives empty values, so nothing is downloaded.
+        /// </summary>
+        public static void GetAttachmentImage(dynamic attachment, string validExtensions, out string imagePath, out string fileName)
+        {
+            string src = attachment.media == null || attachment.media.image == null ? "" : (string)attachment.media.image.src;
+            bool isValid = validExtensions.Split(',').Contains(GetFileExtensionFromUrl(src).TrimStart('.').ToLower());
+            imagePath = isValid ? src : "";
+            fileName = isValid ? GetFilenameFromUrl(src) : "";
+        }
+
+        /// <summary>
         /// Signs in to the Microsoft identity platform with the password grant; an empty scope
         /// asks for Microsoft Graph.
         /// </summary>

@@ -37,10 +37,7 @@ namespace DallaFen
         /// </summary>
         private void GetAttachmentURL(dynamic attachment, out string imagePath, out string fileName)
         {
-            string src = attachment.media == null || attachment.media.image == null ? "" : (string)attachment.media.image.src;
-            bool isValid = validExtensions.Split(',').Contains(Utils.GetFileExtensionFromUrl(src).TrimStart('.').ToLower());
-            imagePath = isValid ? src : "";
-            fileName = isValid ? Utils.GetFilenameFromUrl(src) : "";
+            Utils.GetAttachmentImage(attachment, validExtensions, out imagePath, out fileName);
         }
         private Dictionary<string, object> GetFeeds(HttpRequest Request, Dictionary<string, object> result)
         {

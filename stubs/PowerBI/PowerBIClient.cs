@@ -43,28 +43,34 @@ namespace Microsoft.PowerBI.Api
         public void Dispose() => http.Dispose();
     }
 
-    public class ReportsOperations
+    /// <summary>The calls that reports and dashboards of a group share.</summary>
+    public abstract class GroupItemOperations
     {
         readonly PowerBIClient client;
-        internal ReportsOperations(PowerBIClient client) => this.client = client;
+        readonly string kind;
+        internal GroupItemOperations(PowerBIClient client, string kind)
+        {
+            this.client = client;
+            this.kind = kind;
+        }
 
-        public Task<Report> GetReportInGroupAsync(Guid groupId, Guid reportId) =>
-            client.SendAsync<Report>(HttpMethod.Get, $"v1.0/myorg/groups/{groupId}/reports/{reportId}");
+        protected Task<T> GetInGroupAsync<T>(Guid groupId, Guid id) =>
+            client.SendAsync<T>(HttpMethod.Get, $"v1.0/myorg/groups/{groupId}/{kind}/{id}");
 
-        public Task<EmbedToken> GenerateTokenInGroupAsync(Guid groupId, Guid reportId, GenerateTokenRequest request) =>
-            client.SendAsync<EmbedToken>(HttpMethod.Post, $"v1.0/myorg/groups/{groupId}/reports/{reportId}/GenerateToken", request);
+        public Task<EmbedToken> GenerateTokenInGroupAsync(Guid groupId, Guid id, GenerateTokenRequest request) =>
+            client.SendAsync<EmbedToken>(HttpMethod.Post, $"v1.0/myorg/groups/{groupId}/{kind}/{id}/GenerateToken", request);
     }
 
-    public class DashboardsOperations
+    public class ReportsOperations : GroupItemOperations
     {
-        readonly PowerBIClient client;
-        internal DashboardsOperations(PowerBIClient client) => this.client = client;
+        internal ReportsOperations(PowerBIClient client) : base(client, "reports") { }
+        public Task<Report> GetReportInGroupAsync(Guid groupId, Guid reportId) => GetInGroupAsync<Report>(groupId, reportId);
+    }
 
-        public Task<Dashboard> GetDashboardInGroupAsync(Guid groupId, Guid dashboardId) =>
-            client.SendAsync<Dashboard>(HttpMethod.Get, $"v1.0/myorg/groups/{groupId}/dashboards/{dashboardId}");
-
-        public Task<EmbedToken> GenerateTokenInGroupAsync(Guid groupId, Guid dashboardId, GenerateTokenRequest request) =>
-            client.SendAsync<EmbedToken>(HttpMethod.Post, $"v1.0/myorg/groups/{groupId}/dashboards/{dashboardId}/GenerateToken", request);
+    public class DashboardsOperations : GroupItemOperations
+    {
+        internal DashboardsOperations(PowerBIClient client) : base(client, "dashboards") { }
+        public Task<Dashboard> GetDashboardInGroupAsync(Guid groupId, Guid dashboardId) => GetInGroupAsync<Dashboard>(groupId, dashboardId);
     }
 }
 
