@@ -65,12 +65,21 @@ def png(width=4, height=4, rgb=(40, 120, 200)):
             + chunk(b"IDAT", zlib.compress(rows)) + chunk(b"IEND", b""))
 
 
+def cell_range(address):
+    """The zero-based first column, first row, last column and last row of an A1 range such as
+    "B2:D40", or None when it is not one."""
+    match = re.fullmatch(r"([A-Za-z]+)(\d+):([A-Za-z]+)(\d+)", address)
+    if not match:
+        return None
+    column = lambda letters: sum((ord(c) - 64) * 26 ** i for i, c in enumerate(reversed(letters.upper()))) - 1
+    return column(match.group(1)), int(match.group(2)) - 1, column(match.group(3)), int(match.group(4)) - 1
+
+
 class Request:
     def __init__(self, host, method, target, headers, body):
         url = urllib.parse.urlsplit(target)
         self.host, self.method, self.headers, self.body = host, method, headers, body
         self.path = urllib.parse.unquote(url.path)
-        self.raw_query = url.query
         self.query = {k: v[-1] for k, v in urllib.parse.parse_qs(url.query, keep_blank_values=True).items()}
 
     def text(self):
@@ -90,6 +99,7 @@ class Request:
 class Handler(http.server.BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
     tunnel_host = None
+    tls = None  # the server's TLS context, made once at start
 
     def log_message(self, fmt, *args):
         sys.stderr.write("standin: %s %s\n" % (self.tunnel_host or "", fmt % args))
@@ -98,9 +108,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         host = self.path.split(":")[0]
         self.send_response(200, "Connection Established")
         self.end_headers()
-        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-        context.load_cert_chain(os.path.join(CERTS, "server.crt"), os.path.join(CERTS, "server.key"))
-        self.connection = context.wrap_socket(self.connection, server_side=True)
+        self.connection = self.tls.wrap_socket(self.connection, server_side=True)
         self.rfile = self.connection.makefile("rb")
         self.wfile = self.connection.makefile("wb")
         self.tunnel_host = host
@@ -162,6 +170,8 @@ class Server(socketserver.ThreadingMixIn, http.server.HTTPServer):
 if __name__ == "__main__":
     sys.modules["standin"] = sys.modules["__main__"]
     make_certificates()
+    Handler.tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    Handler.tls.load_cert_chain(os.path.join(CERTS, "server.crt"), os.path.join(CERTS, "server.key"))
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 3128
     print("stand-in services on 127.0.0.1:%d" % port, flush=True)
     Server(("127.0.0.1", port), Handler).serve_forever()

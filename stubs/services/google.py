@@ -17,7 +17,7 @@ import re
 import subprocess
 import tempfile
 import time
-from standin import load_data
+from standin import cell_range, load_data
 
 KEY = os.urandom(32)
 
@@ -110,11 +110,11 @@ def values(data, claims, sheet_id, address):
     if claims["sub"] not in book["readers"] or "spreadsheets" not in claims["scope"]:
         return google_error(403, "The caller does not have permission", "PERMISSION_DENIED")
     sheet, _, cells = address.rpartition("!")
-    match = re.fullmatch(r"([A-Za-z]+)(\d+):([A-Za-z]+)(\d+)", cells)
-    if sheet not in book["sheets"] or not match:
+    bounds = cell_range(cells)
+    if sheet not in book["sheets"] or not bounds:
         return google_error(400, "Unable to parse range: " + address, "INVALID_ARGUMENT")
-    column = lambda letters: sum((ord(c) - 64) * 26 ** i for i, c in enumerate(reversed(letters.upper()))) - 1
-    rows = [row[column(match.group(1)):column(match.group(3)) + 1] for row in book["sheets"][sheet][int(match.group(2)) - 1:int(match.group(4))]]
+    first_column, first_row, last_column, last_row = bounds
+    rows = [row[first_column:last_column + 1] for row in book["sheets"][sheet][first_row:last_row + 1]]
     rows = [row[:max([i + 1 for i, cell in enumerate(row) if cell != ""] or [0])] for row in rows]
     while rows and not rows[-1]:
         rows.pop()

@@ -11,7 +11,7 @@ import base64
 import datetime
 import re
 import zoneinfo
-from standin import load_data
+from standin import cell_range, load_data
 from services.microsoft_login import check_token
 
 
@@ -29,9 +29,9 @@ def handle(req):
     match = re.fullmatch(r"/v1\.0/(?:me|users/([^/]+))/calendar/events", path)
     if match:
         return events(data, (match.group(1) or user).lower(), req)
-    match = re.fullmatch(r"/v1\.0/shares/u!([^/]+)/driveitem", path_lower)
+    match = re.fullmatch(r"/v1\.0/shares/u!([^/]+)/driveitem", path, re.IGNORECASE)
     if match:
-        link = base64.urlsafe_b64decode(path.split("/")[3][2:] + "=" * (-len(match.group(1)) % 4)).decode()
+        link = base64.urlsafe_b64decode(match.group(1) + "=" * (-len(match.group(1)) % 4)).decode()
         item = next((f for f in data["workbooks"] + data["files"] if f["link"] == link), None)
         if item is None or user not in [item["owner"]] + item.get("sharedWith", []):
             return error(404, "itemNotFound", "The sharing link no longer exists, or you do not have permission to access it.")
@@ -58,14 +58,13 @@ def worksheet_range(data, user, site, item_id, sheet, address):
     readable = book and (user == book["owner"] if site is None else site == book["siteId"] and user in book.get("sharedWith", []))
     if not readable or sheet not in book["sheets"]:
         return error(404, "ItemNotFound", "The requested resource doesn't exist.")
-    match = re.fullmatch(r"([A-Za-z]+)(\d+):([A-Za-z]+)(\d+)", address)
-    if not match:
+    bounds = cell_range(address)
+    if not bounds:
         return error(400, "InvalidArgument", "The argument is invalid or missing or has an incorrect format.")
-    column = lambda letters: sum((ord(c) - 64) * 26 ** i for i, c in enumerate(reversed(letters.upper()))) - 1
+    first_column, first_row, last_column, last_row = bounds
     rows = book["sheets"][sheet]
     cell = lambda r, c: rows[r][c] if r < len(rows) and c < len(rows[r]) else ""
-    text = [[cell(r, c) for c in range(column(match.group(1)), column(match.group(3)) + 1)]
-            for r in range(int(match.group(2)) - 1, int(match.group(4)))]
+    text = [[cell(r, c) for c in range(first_column, last_column + 1)] for r in range(first_row, last_row + 1)]
     return 200, "application/json", {"address": sheet + "!" + address.upper(), "text": text, "values": text}
 
 
