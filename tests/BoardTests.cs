@@ -33,6 +33,15 @@ public class BoardTests
     }
 
     [Fact]
+    public async Task FlightStats_page_sends_a_set_time_window_and_takes_a_missing_one()
+    {
+        var body = Flights("Arrivals");
+        body.Remove("TimeWindowEnd");
+        Assert.Contains("LX 39", (await Site.Post("FlightStats.aspx", body))["items"].AsArray().Select(i => (string)i["flightNumber"]));
+        Assert.DoesNotContain("LX 39", (await Site.Post("FlightStats.aspx", Flights("Arrivals", window: "1440")))["items"].AsArray().Select(i => (string)i["flightNumber"]));
+    }
+
+    [Fact]
     public async Task FlightStats_refuses_a_long_window_and_reports_a_wrong_key()
     {
         Assert.Contains("cannot exceed 1440", (string)(await Site.Post("FlightStats.aspx", Flights("Departures", window: "1441")))["message"]);

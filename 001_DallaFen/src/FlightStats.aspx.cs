@@ -106,7 +106,7 @@ namespace DallaFen
                     string Appkey = myobj["Appkey"].Value.ToString();
                     string AppId = myobj["AppId"].Value.ToString();
                     string AirportCode = myobj["AirportCode"].Value.ToString();
-                    string TimeWindowEnd = myobj["TimeWindowEnd"].Value.ToString();
+                    string TimeWindowEnd = (myobj["TimeWindowEnd"] == null ? "" : myobj["TimeWindowEnd"].Value.ToString());
 
                     if (!string.IsNullOrEmpty(TimeWindowEnd))
                     {
@@ -129,15 +129,14 @@ namespace DallaFen
 
 
                     string url = "";
-                    // Both branches build the same URL, so TimeWindowEnd only affects validation
-                    // and never the request.
+                    // An empty or zero TimeWindowEnd leaves the service's own time window.
                     if (string.IsNullOrEmpty(TimeWindowEnd) || Convert.ToInt32(TimeWindowEnd) == 0)
                     {
                         url = apiUrl + AirportCode + "/" + ArrivalsOrDepartures + "?appId=" + AppId + "&appKey=" + Appkey + "&requestedFields=" + requestedFields + "&lateMinutes=15&sortFields=" + sortFields;
                     }
                     else
                     {
-                        url = apiUrl + AirportCode + "/" + ArrivalsOrDepartures + "?appId=" + AppId + "&appKey=" + Appkey + "&requestedFields=" + requestedFields + "&lateMinutes=15&sortFields=" + sortFields;
+                        url = apiUrl + AirportCode + "/" + ArrivalsOrDepartures + "?appId=" + AppId + "&appKey=" + Appkey + "&requestedFields=" + requestedFields + "&lateMinutes=15&sortFields=" + sortFields + "&timeWindowEnd=" + TimeWindowEnd;
                     }
                     
 
@@ -147,11 +146,8 @@ namespace DallaFen
                      {
                          JObject jObj = JObject.Parse(response);
 
-                         // This tests the text of the whole response, so the word "error"
-                         // anywhere, such as in a remark or airline name, sends control into
-                         // jObj["error"]["errorMessage"]; if that path is absent the exception
-                         // lands in the catch below.
-                         errMsg = (jObj.ToString().Contains("error") == true ? jObj["error"]["errorMessage"].ToString() : "");
+                         // The service reports a failure in an "error" object.
+                         errMsg = (jObj["error"] != null ? jObj["error"]["errorMessage"].ToString() : "");
 
                          if(string.IsNullOrEmpty(errMsg))
                          {

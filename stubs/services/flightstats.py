@@ -1,7 +1,9 @@
 """Stand-in for the FlightStats FIDS API (api.flightstats.com/flex/fids/rest/v1/json/{airport}/{direction}).
 
 Checks appId and appKey, and answers the airport's flights of that direction from
-stubs/data/flightstats.json with the requested fields, sorted by the sort fields."""
+stubs/data/flightstats.json with the requested fields, sorted by the sort fields; a timeWindowEnd
+(minutes) leaves out the flights scheduled later than that after now."""
+import datetime
 import re
 from standin import load_data
 
@@ -21,6 +23,9 @@ def handle(req):
     if airport not in data["airports"]:
         return error(400, "BAD_AIRPORT", "Unknown airport code " + airport)
     flights = data["airports"][airport][direction]
+    if req.query.get("timeWindowEnd"):
+        end = datetime.datetime.now() + datetime.timedelta(minutes=int(req.query["timeWindowEnd"]))
+        flights = [f for f in flights if datetime.datetime.fromisoformat(f["scheduledDate"] + "T" + f["currentTime"]) <= end]
     for field in reversed([f for f in req.query.get("sortFields", "").split(",") if f]):
         flights = sorted(flights, key=lambda f: str(f.get(field, "")))
     fields = [f for f in req.query.get("requestedFields", "").split(",") if f]
