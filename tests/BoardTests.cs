@@ -60,6 +60,16 @@ public class BoardTests
         Assert.Equal("true", (string)(await Site.PostAgain("CFFSwissRailway.aspx", body, answer))["noChanges"]);
     }
 
+    [Fact]
+    public async Task Swiss_railway_shows_a_single_train_in_swiss_time()
+    {
+        var body = new JsonObject { ["apiKey"] = "Bearer ojp-stand-in-key", ["stationCode"] = "8509999", ["departer_arrival"] = "departure" };
+        var train = Assert.Single((await Site.Post("CFFSwissRailway.aspx", body))["items"].AsArray());
+        var swissTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.Date.AddDays(1).AddHours(11), TimeZoneInfo.FindSystemTimeZoneById("Europe/Zurich"));
+        Assert.Equal(swissTime.TimeOfDay.ToString(), (string)train["TimeTable"]);
+        Assert.Equal("Tirano", (string)train["Destination"]);
+    }
+
     static JsonObject Board(string group) => new()
     {
         ["ApiKey"] = "monday-stand-in-key", ["Url"] = "https://team.monday.com/boards/1234567890", ["GroupName"] = group

@@ -237,6 +237,11 @@ namespace DallaFen
             // JSON property names. If any level is absent, the loop below runs zero times.
             var stopEvents = xmlObject["siri:OJP"]?["siri:OJPResponse"]?["siri:ServiceDelivery"]?["ojp:OJPStopEventDelivery"]?["ojp:StopEventResult"];
 
+            // A single stop event converts to an object, not an array.
+            if (stopEvents is JObject) stopEvents = new JArray(stopEvents);
+            // The service's times are UTC; the board shows Swiss local time.
+            var swissTimeZone = TimeZoneInfo.GetSystemTimeZones().First(z => z.Id == "Europe/Zurich" || z.Id == "W. Europe Standard Time");
+
             foreach (var stopEvent in stopEvents ?? Enumerable.Empty<JToken>())
             {
               var item = new Item();
@@ -251,15 +256,16 @@ namespace DallaFen
               // event type containing "arr" reads arrivals, every other value reads departures. A
               // missing or unparsable time leaves DateTime.MinValue, which later formats as
               // 01:00:00.
-              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + safeKey, "ojp:TimetabledTime" }), out var ttTime);
-              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + safeKey, "ojp:EstimatedTime" }), out var sTime);
+              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + safeKey, "ojp:TimetabledTime" }), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var ttTime);
+              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + safeKey, "ojp:EstimatedTime" }), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var sTime);
+              ttTime = TimeZoneInfo.ConvertTimeFromUtc(ttTime, swissTimeZone);
+              sTime = TimeZoneInfo.ConvertTimeFromUtc(sTime, swissTimeZone);
 
               item.Date = ttTime.Date.ToString(Utils.feedDateFormat);
-              // Adds one hour to the parsed time of day with no time-zone lookup, so 08:15 becomes
-              // 09:15 whatever the date. The string keeps the "hh:mm:ss" shape, which is why
-              // sorting by it as text gives timetable order.
-              item.TimeTable = ttTime.AddHours(1).TimeOfDay.ToString();
-              item.EstimateTimeTable = sTime.AddHours(1).TimeOfDay.ToString();
+              // The string keeps the "hh:mm:ss" shape, which is why sorting by it as text gives
+              // timetable order.
+              item.TimeTable = ttTime.TimeOfDay.ToString();
+              item.EstimateTimeTable = sTime.TimeOfDay.ToString();
               item.Origin = GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:Service", "ojp:OriginText", "ojp:Text", "#text" });
               item.Destination = GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:Service", "ojp:DestinationText", "ojp:Text", "#text" });
               item.Platform = GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:PlannedQuay", "ojp:Text", "#text" });
@@ -273,9 +279,8 @@ namespace DallaFen
               item.Mark = sTime.TimeOfDay.TotalSeconds - ttTime.TimeOfDay.TotalSeconds < 60 ? @"On Time" : $@"Delay {sTime.TimeOfDay - ttTime.TimeOfDay}";
               result.Add(item);
             }
-            // An empty board reports failure even on HTTP success; errMsg then keeps whatever
-            // value it last had.
-            if (result.Count > 0) return true;
+            // A station with no stop events gives an empty board.
+            return true;
           }
           else
           {

@@ -2,7 +2,8 @@
 
 Checks the key in Authorization, reads StopPlaceRef, StopEventType, NumberOfResults and DepArrTime
 from the stop event request, and answers the station's next stop events at or after DepArrTime from
-the daily timetable in stubs/data/ojp.json (times in UTC), as OJP XML."""
+the daily timetable in stubs/data/ojp.json (times in UTC; an event with a date runs on that day
+only), as OJP XML."""
 import datetime
 import xml.etree.ElementTree as ET
 from xml.sax.saxutils import escape
@@ -53,7 +54,7 @@ def handle(req):
             date = after.date() + datetime.timedelta(days=day)
             for event in sorted(station["events"], key=lambda e: e["time"]):
                 when = datetime.datetime.combine(date, datetime.datetime.strptime(event["time"], "%H:%M").time())
-                if when >= after and kind in ("both", event["type"]) and len(results) < count:
+                if when >= after and event.get("date", date.isoformat()) == date.isoformat() and kind in ("both", event["type"]) and len(results) < count:
                     results.append(stop_event(len(results) + 1, station_ref, station["name"], event, event["type"], when))
     now = datetime.datetime.utcnow().strftime("%Y-%m-%dT%H:%M:%SZ")
     return 200, "application/xml", (
