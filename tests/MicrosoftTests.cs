@@ -81,4 +81,12 @@ public class MicrosoftTests
         Assert.True(Site.HasDataFile(@"Connectors\Engage/1500001/Profiles", "1500002.png"));
         Assert.Equal("Invalid url", (string)(await Site.Post("Engage.aspx", Engage("https://example.com/nothing")))["message"]);
     }
+
+    [Fact]
+    public async Task Engage_pages_past_a_page_of_replies_and_keeps_a_post_whose_image_is_gone()
+    {
+        var answer = await Site.Post("Engage.aspx", Engage("https://www.yammer.com/contoso.example/#/threads/inGroup?type=in_group&feedId=654321"));
+        Assert.Equal(["<p>Printer on floor 2 is down</p>", "<p>New coffee machine</p>"], answer["items"].AsArray().Select(i => (string)i["Message"]));
+        Assert.Null(answer["items"][1]["Attachment"]);
+    }
 }

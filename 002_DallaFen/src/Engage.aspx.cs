@@ -64,8 +64,8 @@ namespace DallaFen
                         {
                             //Generate MyFeeds
                             var lstMyFeed = GetMyFeed(body.ClientId.Value, body.Login.Value, body.Password.Value, body.AccessToken.Value, groupId);
-                            // errMsg is one shared field overwritten by every helper. This checks
-                            // the state left by the last feed request, not by each image download.
+                            // errMsg is one shared field; a page that loaded clears it, so this
+                            // checks the last feed request, not its image downloads.
                             if (lstMyFeed.Count > 0 && string.IsNullOrEmpty(errMsg))
                             {
                                 List<Item> feeds_Json = new List<Item>();
@@ -181,9 +181,9 @@ namespace DallaFen
                     break;
                 }
 
-                // The next page starts below the id of the last message kept on this page. This is
-                // appended to the URL only when reCall is set.
-                id = "&older_than=" + _myFeedData.messages[_myFeedData.messages.Count - 1].id.ToString();
+                // The next page starts below the id of the oldest message of this page, kept or
+                // not. This is appended to the URL only when reCall is set.
+                id = "&older_than=" + oldestMessageId.ToString();
                 _myFeedData.messages.Clear();
                 reCall = true;
             }
@@ -269,6 +269,7 @@ namespace DallaFen
                     // Count before filtering, so the paging decision reflects how many the service
                     // returned, not how many survived.
                     recordCount = _myFeedData.messages.Count;
+                    oldestMessageId = recordCount > 0 ? _myFeedData.messages[recordCount - 1].id : 0;
                     // Only thread starters are kept. For the general feed (groupId 0),
                     // group-creation notices are also dropped.
                     _myFeedData.messages = (groupId == 0) ? _myFeedData.messages.Where<Cls_Group_Feed.Message>(x => x.replied_to_id == null && x.group_created_id == null).ToList<Cls_Group_Feed.Message>() : _myFeedData.messages.Where<Cls_Group_Feed.Message>(x => x.replied_to_id == null).ToList<Cls_Group_Feed.Message>();
@@ -309,6 +310,8 @@ namespace DallaFen
                         }
                         i++;
                     }
+                    // A failed image download or token fetch only leaves the attachment out.
+                    errMsg = string.Empty;
                     return true;
                 }
                 else return false;
@@ -639,5 +642,6 @@ namespace DallaFen
         }
         string groupName = string.Empty;
         bool reCall;
+        long oldestMessageId;
     }
 }
