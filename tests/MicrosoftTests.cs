@@ -28,6 +28,7 @@ public class MicrosoftTests
         Assert.Equal(DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd"), (string)items[4]["Start"]);
         Assert.Equal("true", (string)(await Site.PostAgain("Exchange.aspx", SignIn(), answer))["noChanges"]);
         Assert.Equal(["Board meeting"], await Subjects(With(SignIn(), "Resource", "room-1@contoso.example")));
+        Assert.Equal(["Fire drill"], await Subjects(With(SignIn(), "Resource", "room-3@contoso.example")));
     }
 
     [Fact]
@@ -38,6 +39,19 @@ public class MicrosoftTests
         Assert.Contains("Company holiday planning", zoned);
         Assert.DoesNotContain("Sports club", zoned);
         Assert.Equal("Please pass valid timezone Id", (string)(await Site.Post("Exchange.aspx", With(SignIn(), "TimeZone", "Mars/Olympus")))["message"]);
+    }
+
+    [Fact]
+    public async Task Exchange_dates_a_series_by_the_day_it_occurs_on_in_the_window()
+    {
+        var room = With(SignIn(), "Resource", "room-2@contoso.example");
+        var items = (await Site.Post("Exchange.aspx", room))["items"].AsArray();
+        Assert.Equal(DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd"), (string)items.Single(i => (string)i["Subject"] == "Team run")["Start"]);
+        Assert.Single(await Subjects(With(room, "TimeZone", "Europe/Zurich")), "Desk duty");
+        // A zone whose date is not the UTC date: tomorrow's in Kiritimati, yesterday's in Pago Pago.
+        var (zone, days, series) = DateTime.UtcNow.Hour >= 10 ? ("Pacific/Kiritimati", 1, "Team run") : ("Pacific/Pago_Pago", -1, "Yoga");
+        var zoned = (await Site.Post("Exchange.aspx", With(room, "TimeZone", zone)))["items"].AsArray();
+        Assert.Equal(DateTime.UtcNow.AddDays(days).ToString("yyyy-MM-dd"), (string)zoned.Single(i => (string)i["Subject"] == series)["Start"]);
     }
 
     [Fact]

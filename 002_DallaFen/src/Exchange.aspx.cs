@@ -156,10 +156,9 @@ namespace DallaFen
                     // clock.
                     StartTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
                     EndTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddT23:59:59.fffffffZ");
-                    // Weekday and day-of-month come from the UTC time, not the converted local
-                    // time. Near midnight they can name a different day than StartTime.
-                    WeekDays.Add(curTime.DayOfWeek.ToString().ToLower());
-                    MonthDays.Add(curTime.Day.ToString().ToLower());
+                    // Weekday and day-of-month are those of the local date, as in StartTime.
+                    WeekDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).DayOfWeek.ToString().ToLower());
+                    MonthDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).Day.ToString().ToLower());
                     extraHeaders = new Dictionary<string, string> {
                     { "Prefer", "outlook.timezone=\"" + timeZone + "\"" },
                     { "Authorization", "Bearer " + accesstoken }
@@ -177,8 +176,8 @@ namespace DallaFen
                     tzi = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
                     StartTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
                     EndTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddT23:59:59.fffffffZ");
-                    WeekDays.Add(curTime.DayOfWeek.ToString().ToLower());
-                    MonthDays.Add(curTime.Day.ToString().ToLower());
+                    WeekDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).DayOfWeek.ToString().ToLower());
+                    MonthDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).Day.ToString().ToLower());
                     extraHeaders = new Dictionary<string, string> {
                   { "Prefer", "outlook.timezone=\"" + timeZone + "\"" },
                   { "Authorization", "Bearer " + accesstoken }
@@ -203,14 +202,14 @@ namespace DallaFen
                 // ended earlier today are dropped.
                 DateTime defaultStartDateTime = DateTime.ParseExact(StartTime.Substring(11, 8), "HH:mm:ss", null);
                 DateTime defaultEndDateTime = DateTime.ParseExact("23:59:59", "HH:mm:ss", null);
-                string index = GetWeekOfMonthAsString(DateTime.UtcNow, System.Globalization.CultureInfo.CurrentCulture.Calendar);
+                string index = GetWeekOfMonthAsString(DateTime.ParseExact(StartTime.Substring(0, 10), "yyyy-MM-dd", null), System.Globalization.CultureInfo.CurrentCulture.Calendar);
 
 
                 // Four alternatives: the event starts in the window, ends in the window, or spans
                 // the whole window. The fourth, type eq 'seriesMaster', is needed because a series
                 // master carries its first occurrence's dates; without it, recurring meetings
-                // would never be returned for the local expansion below. $top caps the response at
-                // eventsLimit events.
+                // would never be returned for the local expansion below. $top sets a page to
+                // eventsLimit events; the further pages are read below.
                 uri = "?$filter=(start/dateTime ge '" + StartTime + "' and start/dateTime le '" + EndTime + "') or (end/dateTime ge '" + StartTime + "' and end/dateTime le '" + EndTime + " ') or (start/dateTime le '" + StartTime + "' and end/dateTime ge '" + EndTime + "') or (type eq 'seriesMaster')" + "&$top=" + eventsLimit;
 
                 string httpResponse = string.Empty;
@@ -219,8 +218,19 @@ namespace DallaFen
                 string eventUri = string.IsNullOrEmpty(Resource) ? string.Format(baseUri + "me/calendar/events" + uri) : string.Format(baseUri + "users/" + Resource + "/calendar/events" + uri);
                 if (Utils.SendRequest(HttpMethod.Get, eventUri, out httpResponse, out errMsg, null, "", extraHeaders, null, null))
                 {
-                    var today = DateTime.Today;
+                    // The window's date: the local date with a time zone, else the UTC date.
+                    var today = DateTime.ParseExact(StartTime.Substring(0, 10), "yyyy-MM-dd", null);
                     JArray meetingDetails = JArray.Parse((JObject.Parse(httpResponse)["value"]).ToString());
+                    // Graph gives the address of the next page in @odata.nextLink.
+                    for (var nextLink = JObject.Parse(httpResponse)["@odata.nextLink"]; nextLink != null; nextLink = JObject.Parse(httpResponse)["@odata.nextLink"])
+                    {
+                        if (!Utils.SendRequest(HttpMethod.Get, nextLink.ToString(), out httpResponse, out errMsg, null, "", extraHeaders, null, null))
+                        {
+                            result.Add("message", errMsg);
+                            return false;
+                        }
+                        meetingDetails.Merge(JObject.Parse(httpResponse)["value"]);
+                    }
 
                     // An empty value array returns false with a message and no status key.
                     if (!meetingDetails.Any())
@@ -232,7 +242,7 @@ namespace DallaFen
                     {
                         foreach (var eachMeeting in meetingDetails)
                         {
-                            Item item = null; int count = 1;
+                            Item item = null; int count = 1; int firstDay = 0;
 
                             bool isAllDay = Convert.ToBoolean(eachMeeting["isAllDay"]);
                             // Only the time of day is kept. Convert.ToDateTime on the bare time
@@ -269,10 +279,9 @@ namespace DallaFen
                                     if (pattern == "daily")
                                     {
                                         // A daily series yields two items (today and tomorrow)
-                                        // only when the static TimeZoneId is empty, matching the
-                                        // two-day window. Otherwise it yields a single item for
-                                        // today.
-                                        count = string.IsNullOrEmpty(TimeZoneId) ? 2 : count;
+                                        // only when no time zone is set, matching the two-day
+                                        // window. Otherwise it yields a single item for today.
+                                        count = tzi == null ? 2 : count;
                                         checkOptions = true;
                                     }
                                     else if (pattern == "weekly")
@@ -287,14 +296,12 @@ namespace DallaFen
                                         if (interval > 1)
                                         {
                                             var startDateOfTheEvent = DateTime.Parse(eachMeeting["recurrence"]["range"]["startDate"].ToString());
-                                            var startDateOccurrenceDiff = curTime - startDateOfTheEvent; // e.g today(15 may) - starting occurence of event(eg, 1 may) = difference (which is 15 days)
+                                            var startDateOccurrenceDiff = today - startDateOfTheEvent; // e.g today(15 may) - starting occurence of event(eg, 1 may) = difference (which is 15 days)
                                             // Whole weeks since the series start must be a
                                             // multiple of interval. Example: start 1 May, today 15
                                             // May, interval 3 gives 15/7 = 2 and 2 % 3 = 2, so it
                                             // is skipped. Today 22 May gives 21/7 = 3 and 3 % 3 =
-                                            // 0, so it matches. curTime carries a time of day
-                                            // while the start date does not, so Days is counted
-                                            // from midnight of the start date.
+                                            // 0, so it matches.
                                             if (((startDateOccurrenceDiff.Days / 7) % interval == 0)) // if the difference between today(15th may) to actual starting day of occurrence(1 may) is not equal to floor value([day diff]15 / 7 = 2) mod interval(of 3) != 0 it will not check rest of it 
                                             {
                                                 // copy intersection of arrays list(eventOccuredOnDays and WeekDays) to new list
@@ -307,6 +314,9 @@ namespace DallaFen
                                             count = eventOccuredOnDays.Intersect(WeekDays).ToList().Count;
                                             checkOptions = true;
                                         }
+                                        // Without a time zone WeekDays holds today and tomorrow;
+                                        // a series on tomorrow's weekday alone starts tomorrow.
+                                        firstDay = eventOccuredOnDays.Contains(WeekDays[0]) ? 0 : 1;
                                     }
                                     else if (pattern == "relativeMonthly")
                                     {
@@ -336,7 +346,7 @@ namespace DallaFen
                                                 // Example: start in January, now April of the same
                                                 // year gives (0 * 12 + 3) = 3, and 3 % 3 = 0, so it
                                                 // matches.
-                                                if ((((curTime.Year - startDateOfTheEvent.Year) * 12 + (curTime.Month - startDateOfTheEvent.Month)) % interval == 0))
+                                                if ((((today.Year - startDateOfTheEvent.Year) * 12 + (today.Month - startDateOfTheEvent.Month)) % interval == 0))
                                                 {
                                                     checkOptions = true;
                                                 }
@@ -350,9 +360,7 @@ namespace DallaFen
                                     else if (pattern == "absoluteYearly")
                                     {
                                         var month = eachMeeting["recurrence"]["pattern"]["month"].ToString(); //eg: 5
-                                        // The month is compared against DateTime.Now, the server's
-                                        // local month, not curTime or the requested timezone.
-                                        if (month == DateTime.Now.Month.ToString() && MonthDays.Contains(eachMeeting["recurrence"]["pattern"]["dayOfMonth"].ToString()))
+                                        if (month == today.Month.ToString() && MonthDays.Contains(eachMeeting["recurrence"]["pattern"]["dayOfMonth"].ToString()))
                                         {
                                             checkOptions = true;
                                         }
@@ -360,7 +368,7 @@ namespace DallaFen
                                     else if (pattern == "relativeYearly")
                                     {
                                         var month = eachMeeting["recurrence"]["pattern"]["month"].ToString(); //eg: 5
-                                        if (month == DateTime.Now.Month.ToString())
+                                        if (month == today.Month.ToString())
                                         {
                                             var eventOccuredOnDays = eachMeeting.SelectToken("recurrence.pattern.daysOfWeek")?.ToObject<string[]>(); // eg: ['monday', 'friday', 'sunday']
                                             if (eventOccuredOnDays.Intersect(WeekDays).ToList().Count > 0 && eachMeeting["recurrence"]["pattern"]["index"].ToString().Equals(index, StringComparison.OrdinalIgnoreCase))
@@ -375,12 +383,12 @@ namespace DallaFen
                                         // If the end time of day is not after the start time, the
                                         // meeting is taken to end the next day. Example: 22:00 to
                                         // 01:00 gives End = tomorrow.
-                                        var itemCalculatedStartDateTime = (showEndTime.TimeOfDay <= showStartTime.TimeOfDay) ? DateTime.Today.AddDays(1) : DateTime.Today;
+                                        var itemCalculatedStartDateTime = (showEndTime.TimeOfDay <= showStartTime.TimeOfDay) ? today.AddDays(1) : today;
 
-                                        // Each pass i shifts Start and End by i days. With count 2
-                                        // the second copy represents tomorrow's occurrence; with
-                                        // count 0 the loop adds nothing.
-                                        for (int i = 0; i < count; i++)
+                                        // Each pass i shifts Start and End by i days from firstDay.
+                                        // With count 2 the second copy represents tomorrow's
+                                        // occurrence; with count 0 the loop adds nothing.
+                                        for (int i = firstDay; i < firstDay + count; i++)
                                         {
                                             var meetingItem = new Item
                                             {
@@ -388,7 +396,7 @@ namespace DallaFen
                                                 Body = eachMeeting["body"]["content"]?.ToString(),
                                                 TextBody = eachMeeting["bodyPreview"]?.ToString(),
                                                 End = itemCalculatedStartDateTime.AddDays(i).ToString(Utils.feedDateFormat), // if startTime and before endtime then take it as tommorow i will used for how many times(for weekly - iteration of # meetings attended)
-                                                Start = DateTime.Today.AddDays(i).ToString(Utils.feedDateFormat),
+                                                Start = today.AddDays(i).ToString(Utils.feedDateFormat),
                                                 StartHours = showStartTime.ToString("hh:mm tt"),
                                                 EndHours = showEndTime.ToString("hh:mm tt"),
                                                 Location = eachMeeting["location"]["displayName"]?.ToString(),

@@ -2,7 +2,8 @@
 stand-in checked, from stubs/data/microsoft.json:
 
 - me/calendar/events, users/{mailbox}/calendar/events: the mailbox's events that meet the window of
-  $filter, and every series master; times in the zone of a Prefer: outlook.timezone header, else UTC.
+  $filter, and every series master; times in the zone of a Prefer: outlook.timezone header, else UTC;
+  $top events a page, the next page at @odata.nextLink ($skip).
 - shares/{u!...}/driveItem: the file whose link the sharing id encodes: name, webUrl with sourcedoc,
   and a download URL.
 - me/drive/sharedWithMe, me/drive, and [me|sites/{site}]/drive/items/{id}/workbook/worksheets/{sheet}/
@@ -10,6 +11,7 @@ stand-in checked, from stubs/data/microsoft.json:
 import base64
 import datetime
 import re
+import urllib.parse
 import zoneinfo
 from standin import cell_range, load_data
 from services.microsoft_login import check_token
@@ -87,4 +89,9 @@ def events(data, mailbox, req):
                 "recurrence": e.get("recurrence"), "location": {"displayName": e.get("location", "")},
                 "organizer": {"emailAddress": {"name": e["organizer"][0], "address": e["organizer"][1]}},
                 "attendees": [{"type": "required", "emailAddress": {"name": n, "address": a}} for n, a in e.get("attendees", [])]})
-    return 200, "application/json", {"value": answer[:int(req.query.get("$top", 10))]}
+    skip, top = int(req.query.get("$skip", 0)), int(req.query.get("$top", 10))
+    page = {"value": answer[skip:skip + top]}
+    if len(answer) > skip + top:
+        query = urllib.parse.urlencode(dict(req.query, **{"$skip": skip + top}), quote_via=urllib.parse.quote)
+        page["@odata.nextLink"] = "https://graph.microsoft.com" + req.path + "?" + query
+    return 200, "application/json", page
