@@ -35,10 +35,7 @@ namespace DallaFen
                     string page = "";
 
                     page = Convert.ToString(requestData.FacebookURL.Value).ToLower().Contains("https://www.facebook.com/")
-                        ? requestData.FacebookURL.Value.Split(new string[]
-                        {
-                            "https://www.facebook.com/"
-                        }, StringSplitOptions.None)[1].Split('/')[0]
+                        ? System.Text.RegularExpressions.Regex.Split((string)requestData.FacebookURL.Value, @"https://www\.facebook\.com/", System.Text.RegularExpressions.RegexOptions.IgnoreCase)[1].Split('/')[0]
                         : requestData.FacebookURL.Value;
                     string token = "";
                     // On failure the token stays empty and errorMsg holds the reason, which the

@@ -1,8 +1,8 @@
 """Stand-in for Google's APIs, from stubs/data/google.json (a test service account with its key pair):
 
 - www.googleapis.com/oauth2/v4/token: the jwt-bearer grant; the assertion's RS256 signature is checked
-  with openssl against the public key of the service account in iss (plain base64 and base64url both
-  read), then a token for the scope asked is issued; status 400 and the service's error otherwise.
+  with openssl against the public key of the service account in iss (each part in base64url, as JWT
+  has it), then a token for the scope asked is issued; status 400 and the service's error otherwise.
 - www.googleapis.com/calendar/v3/calendars/{id}/events: the events of a calendar shared with the
   account that meet timeMin..timeMax, ordered by start.
 - sheets.googleapis.com/v4/spreadsheets/{id}/values/{sheet}!{range}: the range's cells, trailing
@@ -77,6 +77,8 @@ def token(data, req):
     if form.get("grant_type") != "urn:ietf:params:oauth:grant-type:jwt-bearer":
         return 400, "application/json", {"error": "unsupported_grant_type", "error_description": "Invalid grant_type: " + form.get("grant_type", "")}
     parts = form.get("assertion", "").split(".")
+    if any(not re.fullmatch(r"[A-Za-z0-9_-]+", part) for part in parts):
+        return fail("Invalid JWT: the assertion is not in base64url.")
     try:
         claims = json.loads(decode(parts[1]))
         account = data["service_accounts"][claims["iss"]]
