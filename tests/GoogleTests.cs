@@ -40,6 +40,14 @@ public class GoogleTests
         Assert.Equal(["Monday", "Tuesday"], plain["items"].AsArray().Select(i => (string)i["a"]));
     }
 
+    [Fact]
+    public async Task Sheet_reads_the_default_range_when_none_is_sent_and_keeps_numbers_as_they_are()
+    {
+        var body = Sheet("1kS9bX-stand-in-menu", "Specials", header: "true");
+        body.Remove("CellRange");
+        Assert.Equal("1.5", (string)(await Site.Post("GoogleSheet.aspx", body))["items"][0]["size"]);
+    }
+
     public static TheoryData<JsonObject, string, string> Refused => new()
     {
         { Calendar("-----BEGIN PRIVATE KEY-----\\nnot a key\\n-----END PRIVATE KEY-----"), "GoogleCalendar.aspx", "Please check private key format" },

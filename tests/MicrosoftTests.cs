@@ -69,6 +69,8 @@ public class MicrosoftTests
         var byId = await Site.Post("MSExcel.aspx", Workbook("5d3a1c2e-7b4f-4e8a-9c61-2f0d8b7a6e11", "Sheet1", "A1:D5", "true"));
         Assert.Equal(["name", "amount", "column3", "due"], byId["model"].AsArray().Select(m => (string)m));
         Assert.Equal(["Paper", "Ink", "Toner"], byId["items"].AsArray().Select(i => (string)i["name"]));
+        var repeated = await Site.Post("MSExcel.aspx", Workbook("5d3a1c2e-7b4f-4e8a-9c61-2f0d8b7a6e11", "Sheet2", "A1:C2", "true"));
+        Assert.Equal(["item", "dueDate", "column3"], repeated["model"].AsArray().Select(m => (string)m));
         var byLink = await Site.Post("MSExcel.aspx", Workbook("https://contoso.sharepoint.com/:x:/s/Team/ErotaLink", "Week", "", ""));
         Assert.Equal(10, byLink["model"].AsArray().Count);
         Assert.Equal(["Day", "Monday", "Tuesday"], byLink["items"].AsArray().Select(i => (string)i["a"]));
@@ -97,7 +99,7 @@ public class MicrosoftTests
     }
 
     [Fact]
-    public async Task Engage_pages_past_a_page_of_replies_and_keeps_a_post_whose_image_is_gone()
+    public async Task Engage_keeps_a_post_whose_image_is_gone()
     {
         var answer = await Site.Post("Engage.aspx", Engage("https://www.yammer.com/contoso.example/#/threads/inGroup?type=in_group&feedId=654321"));
         Assert.Equal(["<p>Printer on floor 2 is down</p>", "<p>New coffee machine</p>"], answer["items"].AsArray().Select(i => (string)i["Message"]));

@@ -80,8 +80,8 @@ namespace DallaFen
                     {
                         string cellRange;
 
-                        // A blank or whitespace-only CellRange falls back to defaultRange.
-                        if (!String.IsNullOrEmpty(Arguments.CellRange.Value.Trim())) cellRange = Arguments.CellRange.Value; else cellRange = defaultRange;
+                        // A missing, null, blank or whitespace-only CellRange falls back to defaultRange.
+                        if (Arguments.CellRange != null && !String.IsNullOrEmpty(Arguments.CellRange.Value?.Trim())) cellRange = Arguments.CellRange.Value; else cellRange = defaultRange;
 
                         if (!string.IsNullOrEmpty(cellRange) && IsValidCellRange(cellRange))
                         {
@@ -105,7 +105,7 @@ namespace DallaFen
                                     // Header is optional. When it is present it must be "true" or
                                     // "false", because Convert.ToBoolean throws on anything else
                                     // and that lands in the outer catch.
-                                    if (!string.IsNullOrEmpty(Arguments.Header.Value)) isHeader = Convert.ToBoolean(Arguments.Header.Value);
+                                    if (Arguments.Header != null && !string.IsNullOrEmpty(Arguments.Header.Value)) isHeader = Convert.ToBoolean(Arguments.Header.Value);
 
                                     string sheetId = ExtractSheetId(fileUrl);
                                     if (sheetId!=null)
@@ -278,11 +278,10 @@ namespace DallaFen
             foreach (var Header in headers)
             {
                 string columnPropertyName = columnPrefix + columnNumberIndex + "" ;
-                // model holds names whose first letter is already lowercased, so a header is taken
-                // as a repeat when its fully lowercased text matches an earlier name. A repeated
-                // header takes the positional name instead. For example, headers "Name, name" give
-                // "name, column2".
-                if (string.IsNullOrEmpty(model.Find(x => x == Header.ToLower())))
+                // A header is taken as a repeat when it matches an earlier name in any case. A
+                // repeated header takes the positional name instead. For example, headers "Name,
+                // name" give "name, column2".
+                if (string.IsNullOrEmpty(model.Find(x => x.ToLower() == Header.ToLower())))
                     {
                     // An empty header cell falls back to "column" plus its 1-based position, such
                     // as "column3".
@@ -308,7 +307,7 @@ namespace DallaFen
                     {
                         for (int column = 0; column < columnCount; column++) 
                         {
-                            if (!string.IsNullOrEmpty(data[row][column])|| !string.IsNullOrWhiteSpace(data[row][column]))
+                            if (!string.IsNullOrEmpty(data[row][column]) && !string.IsNullOrWhiteSpace(data[row][column]))
                             {
                                 isEmpty = false;
                                 break;
@@ -331,10 +330,10 @@ namespace DallaFen
                             // shorter than columnCount. Missing cells become "".
                             string propertyValue = row < data.Count && column < data[row].Length ? (string.IsNullOrEmpty(data[row][column]) ? "" : data[row][column]) : "";
                             DateTime parsedDate;
-                            // Any cell that DateTime.TryParse accepts, under the server culture,
-                            // is rewritten in Utils.feedDateFormat. Plain numbers or text that
-                            // happen to parse as dates are rewritten too.
-                            if (DateTime.TryParse(propertyValue, out parsedDate))
+                            // A cell with a four-digit year that DateTime.TryParse accepts, under
+                            // the server culture, is rewritten in Utils.feedDateFormat; numbers,
+                            // times and version-like text stay as they are.
+                            if (!double.TryParse(propertyValue, out _) && System.Text.RegularExpressions.Regex.IsMatch(propertyValue, @"\d{4}") && DateTime.TryParse(propertyValue, out parsedDate))
                             {
                                 propertyValue = parsedDate.ToString(Utils.feedDateFormat);
                             }

@@ -317,10 +317,10 @@ public partial class MSExcel : System.Web.UI.Page
             {
 
                 string index = columnPrefix + (z);
-                // An empty or repeated header name is replaced by "column" plus its 1-based
-                // position. For example, headers "Name" and "name" give "name" and "column2".
+                // An empty or repeated header name, in any case, is replaced by "column" plus its
+                // 1-based position. For example, headers "Name" and "name" give "name" and "column2".
                 // Every stored name has its first letter lowercased.
-                if (string.IsNullOrEmpty(columns.Find(x => x == prop.ToLower())))
+                if (string.IsNullOrEmpty(columns.Find(x => x.ToLower() == prop.ToLower())))
                 {
                     string name = string.IsNullOrEmpty(prop) ? index : prop;
                     columns.Add(char.ToLower(name[0]) + name.Substring(1));
@@ -340,7 +340,7 @@ public partial class MSExcel : System.Web.UI.Page
                 {
                     // A row is skipped only when every cell within the counted columns is empty or
                     // whitespace.
-                    if (!string.IsNullOrEmpty(data[i][j]) || !string.IsNullOrWhiteSpace(data[i][j]))
+                    if (!string.IsNullOrEmpty(data[i][j]) && !string.IsNullOrWhiteSpace(data[i][j]))
                     {
                         isEmptyRow = false;
                         break;
