@@ -6,10 +6,10 @@ public class PowerBITests
 {
     const string Group = "https://app.powerbi.com/groups/0f5a3c1e-2b4d-4e6f-8a9b-1c2d3e4f5a6b/reports/";
 
-    static JsonObject Report(string report, string password = "Stand-in-Pa55") => new()
+    static JsonObject Report(string report, string password = "Stand-in-Pa55", string workspace = Group) => new()
     {
         ["ClientId"] = "ms-client-id", ["Login"] = "anna@contoso.example", ["Password"] = password, ["PageNumber"] = "",
-        ["ReportURL"] = Group + report + "/ReportSection"
+        ["ReportURL"] = workspace + report + "/ReportSection"
     };
 
     [Fact]
@@ -28,6 +28,13 @@ public class PowerBITests
         var unchanged = await Site.PostAgain("PowerBI.aspx", again, snapshot);
         Assert.Equal(path, (string)unchanged["items"][0]["ReportPath"]);
         Assert.Equal("true", (string)(await Site.PostAgain("PowerBI.aspx", again, unchanged))["noChanges"]);
+    }
+
+    [Fact]
+    public async Task PowerBI_reads_a_report_of_my_workspace()
+    {
+        var answer = await Site.Post("PowerBI.aspx", Report("4e5f6a7b-8c9d-4e0f-a1b2-c3d4e5f6a7b8", workspace: "https://app.powerbi.com/groups/me/reports/"));
+        Assert.Equal("My notes", (string)answer["items"][0]["ReportName"]);
     }
 
     [Fact]

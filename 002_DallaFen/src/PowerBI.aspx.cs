@@ -264,7 +264,7 @@ namespace DallaFen
                                 // expiry.
                                 if (((currentTimeTick - 600000000) > Convert.ToInt64(tokenExpiredTime)))
                                 {
-                                    embedDetail = GetEmbedConfig(accessToken, Guid.Parse(workspaceId), Guid.Parse(reportId));
+                                    embedDetail = GetEmbedConfig(accessToken, workspaceId == "MyWorkspace" ? Guid.Empty : Guid.Parse(workspaceId), Guid.Parse(reportId));
                                     if (embedDetail == null)
                                     {
                                         result.Add("message", Utils.LimitErrMessageCount("Unable to generate embedded token"));
@@ -278,7 +278,7 @@ namespace DallaFen
                             }
                             else
                             {
-                                embedDetail = GetEmbedConfig(accessToken, Guid.Parse(workspaceId), Guid.Parse(reportId));
+                                embedDetail = GetEmbedConfig(accessToken, workspaceId == "MyWorkspace" ? Guid.Empty : Guid.Parse(workspaceId), Guid.Parse(reportId));
                                 if (embedDetail == null)
                                 {
                                     result.Add("message", Utils.LimitErrMessageCount("Unable to generate embedded token"));
@@ -462,7 +462,7 @@ namespace DallaFen
         {
             try
             {
-                string uri = string.Format("{0}/reports/{1}/ExportTo", powerBiURL, reportid);
+                string uri = string.Format("{0}reports/{1}/ExportTo", powerBiURL, reportid);
                 var settings1 = new
                 {
                     format = "IMAGE",
@@ -720,18 +720,19 @@ namespace DallaFen
                 using (var client = new PowerBIClient(new Uri(apiUrl), new TokenCredentials(accessToken, "Bearer")))
                 {
                     var generateTokenRequestParameters = new GenerateTokenRequest(accessLevel: "view");
+                    // Guid.Empty stands for My workspace, whose items are read without a group.
                     if (reportType == "dashboards")
                     {
-                        var dashboard = client.Dashboards.GetDashboardInGroupAsync(workspaceId, reportId).Result;
-                        var tokenResponse = client.Dashboards.GenerateTokenInGroupAsync(workspaceId, reportId, generateTokenRequestParameters).Result;
+                        var dashboard = workspaceId == Guid.Empty ? client.Dashboards.GetDashboardAsync(reportId).Result : client.Dashboards.GetDashboardInGroupAsync(workspaceId, reportId).Result;
+                        var tokenResponse = workspaceId == Guid.Empty ? client.Dashboards.GenerateTokenAsync(reportId, generateTokenRequestParameters).Result : client.Dashboards.GenerateTokenInGroupAsync(workspaceId, reportId, generateTokenRequestParameters).Result;
                         // Returns [embedUrl, embedToken, expiry ticks]; callers read index 1 and 2
                         // and store them in lastTime.
                         return new List<string>() { dashboard.EmbedUrl, tokenResponse.Token, tokenResponse.Expiration.Ticks.ToString() };
                     }
                     else
                     {
-                        var tokenResponse = client.Reports.GenerateTokenInGroupAsync(workspaceId, reportId, generateTokenRequestParameters).Result;
-                        var report = client.Reports.GetReportInGroupAsync(workspaceId, reportId).Result;
+                        var tokenResponse = workspaceId == Guid.Empty ? client.Reports.GenerateTokenAsync(reportId, generateTokenRequestParameters).Result : client.Reports.GenerateTokenInGroupAsync(workspaceId, reportId, generateTokenRequestParameters).Result;
+                        var report = workspaceId == Guid.Empty ? client.Reports.GetReportAsync(reportId).Result : client.Reports.GetReportInGroupAsync(workspaceId, reportId).Result;
                         return new List<string>() { report.EmbedUrl, tokenResponse.Token, tokenResponse.Expiration.Ticks.ToString() };
                     }
 
@@ -747,10 +748,10 @@ namespace DallaFen
 
         public async Task CaptureReportAsync(string embedUrl, string embedToken, string outputPath, string reportId, string pageNumber)
         {
+            IBrowser browser = null;
             try
             {
                 string oldReportFile = string.Empty;
-                IBrowser browser;
                 if (isOnPremise)
                 {
                     var browserFetcher = new BrowserFetcher();
@@ -799,6 +800,8 @@ namespace DallaFen
             catch (Exception ex)
             {
                 WriteErrLog(ex.Message);
+                // A failed capture still closes the browser it started or connected to.
+                if (browser != null) await browser.CloseAsync();
             }
         }
         private string GetRenderHtml(string powerBiType, string container, string embedUrl, string embedToken)

@@ -43,7 +43,7 @@ namespace Microsoft.PowerBI.Api
         public void Dispose() => http.Dispose();
     }
 
-    /// <summary>The calls that reports and dashboards of a group share.</summary>
+    /// <summary>The calls that reports and dashboards share, in a group or in My workspace.</summary>
     public abstract class GroupItemOperations
     {
         readonly PowerBIClient client;
@@ -57,20 +57,28 @@ namespace Microsoft.PowerBI.Api
         protected Task<T> GetInGroupAsync<T>(Guid groupId, Guid id) =>
             client.SendAsync<T>(HttpMethod.Get, $"v1.0/myorg/groups/{groupId}/{kind}/{id}");
 
+        protected Task<T> GetAsync<T>(Guid id) =>
+            client.SendAsync<T>(HttpMethod.Get, $"v1.0/myorg/{kind}/{id}");
+
         public Task<EmbedToken> GenerateTokenInGroupAsync(Guid groupId, Guid id, GenerateTokenRequest request) =>
             client.SendAsync<EmbedToken>(HttpMethod.Post, $"v1.0/myorg/groups/{groupId}/{kind}/{id}/GenerateToken", request);
+
+        public Task<EmbedToken> GenerateTokenAsync(Guid id, GenerateTokenRequest request) =>
+            client.SendAsync<EmbedToken>(HttpMethod.Post, $"v1.0/myorg/{kind}/{id}/GenerateToken", request);
     }
 
     public class ReportsOperations : GroupItemOperations
     {
         internal ReportsOperations(PowerBIClient client) : base(client, "reports") { }
         public Task<Report> GetReportInGroupAsync(Guid groupId, Guid reportId) => GetInGroupAsync<Report>(groupId, reportId);
+        public Task<Report> GetReportAsync(Guid reportId) => GetAsync<Report>(reportId);
     }
 
     public class DashboardsOperations : GroupItemOperations
     {
         internal DashboardsOperations(PowerBIClient client) : base(client, "dashboards") { }
         public Task<Dashboard> GetDashboardInGroupAsync(Guid groupId, Guid dashboardId) => GetInGroupAsync<Dashboard>(groupId, dashboardId);
+        public Task<Dashboard> GetDashboardAsync(Guid dashboardId) => GetAsync<Dashboard>(dashboardId);
     }
 }
 

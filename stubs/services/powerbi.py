@@ -1,5 +1,6 @@
-"""Stand-in for the Power BI REST API (api.powerbi.com/v1.0/myorg/groups/{group}/...), with the Bearer
-token of the Microsoft sign-in stand-in checked, from stubs/data/powerbi.json:
+"""Stand-in for the Power BI REST API (api.powerbi.com/v1.0/myorg/groups/{group}/..., and
+v1.0/myorg/... for the user's My workspace), with the Bearer token of the Microsoft sign-in stand-in
+checked, from stubs/data/powerbi.json:
 
 reports/{id}, dashboards/{id}, dashboards/{id}/tiles, datasets/{id}/refreshes, reports/{id}/ExportTo
 (an export job, kept in memory), reports/{id}/exports/{exportId} (its status),
@@ -24,16 +25,19 @@ def handle(req):
     user = check_token(req, "https://analysis.windows.net/powerbi/api")
     if user is None:
         return 403, "application/json", {"error": {"code": "TokenExpired" if req.bearer() else "Unauthorized"}}
-    path = re.sub(r"/+", "/", req.path).rstrip("/")
-    match = re.fullmatch(r"/v1\.0/myorg/groups/([^/]+)/(reports|dashboards|datasets)/([^/]+)(?:/(.*))?", path, re.IGNORECASE)
-    group = data["groups"].get(match.group(1).lower()) if match else None
+    path = req.path.rstrip("/")
+    match = re.fullmatch(r"/v1\.0/myorg/(?:groups/([^/]+)/)?(reports|dashboards|datasets)/([^/]+)(?:/(.*))?", path, re.IGNORECASE)
+    if match and match.group(1) is None:
+        group = data["my_workspaces"].get(user)
+    else:
+        group = data["groups"].get(match.group(1).lower()) if match else None
     if group is None or user not in group["members"]:
         return error(404, "PowerBIEntityNotFound")
     kind, item_id, rest = match.group(2).lower(), match.group(3).lower(), (match.group(4) or "")
     item = group[kind].get(item_id)
     if item is None:
         return error(404, "PowerBIEntityNotFound")
-    embed_url = "https://app.powerbi.com/%sEmbed?%sId=%s&groupId=%s" % (kind[:-1], kind[:-1], item_id, match.group(1))
+    embed_url = "https://app.powerbi.com/%sEmbed?%sId=%s" % (kind[:-1], kind[:-1], item_id) + ("&groupId=" + match.group(1) if match.group(1) else "")
     if rest == "" and kind == "reports":
         return 200, "application/json", {"id": item_id, "name": item["name"], "embedUrl": embed_url, "datasetId": item["datasetId"]}
     if rest == "" and kind == "dashboards":
