@@ -57,6 +57,7 @@ public class SocialTests
         Assert.True(Site.HasDataFile(@"Connectors\\Twitter\/citylibrary/Profile", "library_normal.png"));
         Assert.Equal(("photo", "Custom/Data/Connectors/Twitter/citylibrary/late-opening.jpg"), ((string)first["AttachmentType"], (string)first["AttachmentURL"]));
         Assert.Equal("", (string)answer["items"][2]["AttachmentURL"]);
+        Assert.Equal(("Which opening hours suit you best?", ""), ((string)answer["items"][3]["TweetBody"], (string)answer["items"][3]["AttachmentType"]));
     }
 
     public static TheoryData<string, JsonObject, string> Refused => new()

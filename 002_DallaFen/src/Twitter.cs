@@ -101,7 +101,7 @@ namespace DallaFen
                         // The query drops retweets, replies and quotes and asks for at most
                         // dataFeedXCount posts, so only the account's own original posts come
                         // back.
-                        var tweetQuery = tweetURL + dataFeedXCount + "&query=" + HttpUtility.UrlEncode("-is:retweet -is:reply -is:quote") + "(from:" + username + ")";
+                        var tweetQuery = tweetURL + dataFeedXCount + "&query=" + HttpUtility.UrlEncode("-is:retweet -is:reply -is:quote ") + "(from:" + username + ")";
 
                         Dictionary<string, string> headers = new Dictionary<string, string>();
                         headers.Add("Authorization", "Bearer " + oAKey);
@@ -154,8 +154,9 @@ namespace DallaFen
                                 // not carried over to a post with no attachment.
                                 attachmentUrl = string.Empty;
                                 // Only the first media key of a post is used; any further
-                                // attachments are ignored.
-                                if (obj["attachments"] != null && !string.IsNullOrEmpty(obj["attachments"]["media_keys"][0].ToString()))
+                                // attachments, and attachments without media such as a poll, are
+                                // ignored.
+                                if (obj["attachments"]?["media_keys"] != null && !string.IsNullOrEmpty(obj["attachments"]["media_keys"][0].ToString()))
                                 {
                                     mediatype = tweetObj["includes"]["media"].SingleOrDefault(x => x["media_key"].ToString() == obj["attachments"]["media_keys"][0].ToString())["type"].ToString();
                                     if (mediatype.ToLower() == "photo" && tweetObj["includes"] != null && tweetObj["includes"]["media"] != null)

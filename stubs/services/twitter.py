@@ -2,7 +2,8 @@
 
 - POST /oauth2/token: Basic key:secret and grant_type=client_credentials; a bearer token for a known key.
 - GET /2/tweets/search/recent: the posts of the user in from:USER of the query, at most max_results,
-  with public_metrics and their photos in includes.media.
+  with public_metrics and their photos in includes.media; a query term that is not is:retweet, is:reply,
+  is:quote (each may be negated) or from:USER (in brackets or not) is refused.
 - GET /2/users?ids=...: username, name and profile_image_url.
 Data: stubs/data/twitter.json."""
 import base64
@@ -21,6 +22,10 @@ def handle(req):
     if req.bearer()[4:] not in data["apps"]:
         return 401, "application/json", {"title": "Unauthorized", "type": "about:blank", "status": 401, "detail": "Unauthorized"}
     if req.path == "/2/tweets/search/recent":
+        bad = [t for t in req.query.get("query", "").split() if not re.fullmatch(r"-?is:(retweet|reply|quote)|\(?from:\w+\)?", t)]
+        if bad:
+            return 400, "application/json", {"errors": [{"parameters": {"query": [req.query["query"]]}, "message": "Invalid query: " + bad[0]}],
+                                              "title": "Invalid Request", "detail": "One or more parameters to your request was invalid."}
         user = re.search(r"from:(\w+)", req.query.get("query", ""))
         account = next((u for u in data["users"] if user and u["username"].lower() == user.group(1).lower()), None)
         posts = (account or {}).get("posts", [])[:int(req.query.get("max_results", 10))]
