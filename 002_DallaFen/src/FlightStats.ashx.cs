@@ -115,11 +115,8 @@ namespace DallaFen
                         if (Utils.SendRequest(System.Net.Http.HttpMethod.Get, url, out responseData, out errMsg))
                         {
                             var rsJson = JObject.Parse(responseData);
-                            // The response text is searched for "error" as a substring, so any
-                            // flight field containing that word selects this branch, and the
-                            // indexer then throws when no "error" object exists. That exception is
-                            // caught below and its message is returned.
-                            errMsg = rsJson.ToString().Contains("error") ? (rsJson["error"]["errorMessage"]).ToString() : "";
+                            // The service reports a failure in an "error" object.
+                            errMsg = rsJson["error"] != null ? (rsJson["error"]["errorMessage"]).ToString() : "";
                             if (string.IsNullOrEmpty(errMsg))
                             {
                                 foreach (JObject item in rsJson["fidsData"].ToObject<List<JObject>>())

@@ -105,7 +105,7 @@ namespace DallaFen
                     }
                 }
                 // This is reached when validation, board lookup, group lookup or item loading
-                // fails. Each of those sets errMsg, except for the empty-items case.
+                // fails. Each of those sets errMsg.
                 result.Add("message", Utils.LimitErrMessageCount(errMsg));
                 return result;
 
@@ -207,8 +207,7 @@ namespace DallaFen
                     // If there is no group or no items_page, item is null and the cast below
                     // throws. The catch then reports the exception message.
                     var item = responseJson["data"]?["boards"]?[0]?["groups"]?[0]?["items_page"]["items"];
-                    // When a group has no items, the method returns false without setting errMsg,
-                    // so the reply carries whatever errMsg already held.
+                    // A group with no items gives an empty feed.
                     if (((JArray)item).Count > 0)
                     {
                         var propertyName = new List<string> { "Name" };
@@ -356,6 +355,12 @@ namespace DallaFen
                             return true;
                         }
 
+                    }
+                    else
+                    {
+                        result.Add("model", new List<string> { "Name" });
+                        result.Add("items", new List<dynamic>());
+                        return true;
                     }
                 }
                 return false;
