@@ -189,7 +189,7 @@ namespace DallaFen
                 headers.Add("Authorization", "Bearer " + accessToken);
                 // The request path has the form "<id>/values/<sheet>!<range>", such as
                 // ".../values/Sheet1!A1:J100".
-                string requestUri = baseUrl + sheetId + "/values/" + sheetName + "!" + cellRange;
+                string requestUri = baseUrl + sheetId + "/values/" + Uri.EscapeDataString(sheetName) + "!" + cellRange;
                
                 if (Utils.SendRequest(HttpMethod.Get, requestUri, out string response, out errMsg, null,"", headers))
                 {
@@ -251,14 +251,14 @@ namespace DallaFen
             List<string> headers = new List<string>();
 
             int headerIndex = 0;
-            // Only the first ten columns are used, counted from the width of the first returned
-            // row. Later rows that are wider are cut off at that count.
-            int columnCount = data[0].Length > 10 ? 10 : data[0].Length;
+            // Only the first ten columns are used, counted from the widest returned row, since the
+            // API leaves off trailing empty cells.
+            int columnCount = data.Max(r => r?.Length ?? 0) > 10 ? 10 : data.Max(r => r?.Length ?? 0);
 
             if (isHeader)
             {
                 for(int i=0;i<columnCount;i++)
-                    headers.Add(data[0][i].ToString());
+                    headers.Add(i < data[0].Length ? data[0][i].ToString() : "");
                 headerIndex = 1;
             }
             else
@@ -307,7 +307,7 @@ namespace DallaFen
                     {
                         for (int column = 0; column < columnCount; column++) 
                         {
-                            if (!string.IsNullOrEmpty(data[row][column]) && !string.IsNullOrWhiteSpace(data[row][column]))
+                            if (column < data[row].Length && !string.IsNullOrEmpty(data[row][column]) && !string.IsNullOrWhiteSpace(data[row][column]))
                             {
                                 isEmpty = false;
                                 break;

@@ -66,7 +66,7 @@ namespace DallaFen
                     // Accepts either a profile URL, reduced to its first path segment, or a handle
                     // with every "@" removed. A URL that fails ExtractUserId's pattern throws, and
                     // the outer catch returns its message.
-                    string userId = settings.userId.Value.Contains("instagram.com") ? ExtractUserId(settings.userId.Value) : settings.userId.Value.Replace("@", "");
+                    string userId = settings?.userId?.Value == null ? "" : settings.userId.Value.Contains("instagram.com") ? ExtractUserId(settings.userId.Value) : settings.userId.Value.Replace("@", "");
 
                     if (settings != null && Utils.ValidateJsonProperties(settings, GetInputFields(), out errMsg))
                     {

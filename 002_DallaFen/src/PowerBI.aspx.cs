@@ -260,9 +260,9 @@ namespace DallaFen
                                 tokenExpiredTime = lastFlagArray[2];
                                 var currentTimeTick = DateTime.UtcNow.Ticks;
                                 // 600000000 ticks is 60 seconds: the embed token is regenerated
-                                // once the current time is more than a minute past the stored
+                                // once the current time is less than a minute before the stored
                                 // expiry.
-                                if (((currentTimeTick - 600000000) > Convert.ToInt64(tokenExpiredTime)))
+                                if (((currentTimeTick + 600000000) > Convert.ToInt64(tokenExpiredTime)))
                                 {
                                     embedDetail = GetEmbedConfig(accessToken, workspaceId == "MyWorkspace" ? Guid.Empty : Guid.Parse(workspaceId), Guid.Parse(reportId));
                                     if (embedDetail == null)
@@ -376,10 +376,10 @@ namespace DallaFen
                 }
                 else
                 {
-                    // An invalid report removes every stored snapshot whose name starts with its
-                    // id.
+                    // A report that the service no longer finds removes every stored snapshot
+                    // whose name starts with its id; any other failure keeps them.
                     var images = Directory.GetFiles(path, reportId + "*");
-                    if (images.Length >= 1)
+                    if (images.Length >= 1 && errMsg.StartsWith("404"))
                     {
                         foreach (String file in images) { File.Delete(file); }
                     }

@@ -158,7 +158,7 @@ namespace DallaFen
                                 // ignored.
                                 if (obj["attachments"]?["media_keys"] != null && !string.IsNullOrEmpty(obj["attachments"]["media_keys"][0].ToString()))
                                 {
-                                    mediatype = tweetObj["includes"]["media"].SingleOrDefault(x => x["media_key"].ToString() == obj["attachments"]["media_keys"][0].ToString())["type"].ToString();
+                                    mediatype = tweetObj["includes"]?["media"]?.SingleOrDefault(x => x["media_key"].ToString() == obj["attachments"]["media_keys"][0].ToString())?["type"]?.ToString() ?? "";
                                     if (mediatype.ToLower() == "photo" && tweetObj["includes"] != null && tweetObj["includes"]["media"] != null)
                                     {
                                         var imageFileURL = tweetObj["includes"]["media"].SingleOrDefault(x => x["media_key"].ToString() == obj["attachments"]["media_keys"][0].ToString())["url"].ToString();
@@ -234,9 +234,9 @@ namespace DallaFen
 
         public string GetUsernamefromURL(string url)
         {
-            // The pattern is not anchored, so the first path segment after x.com or twitter.com is
-            // taken and anything after it is ignored.
-            string pattern = @"https:\/\/(?:x\.com|twitter\.com)\/([a-zA-Z0-9_]+)";
+            // The pattern is not anchored, so the first path segment after x.com or twitter.com,
+            // with or without a www or mobile subdomain, is taken and anything after it is ignored.
+            string pattern = @"https:\/\/(?:(?:www|mobile)\.)?(?:x\.com|twitter\.com)\/([a-zA-Z0-9_]+)";
             Regex regex = new Regex(pattern);
             Match match = regex.Match(url);
             if (match.Success)

@@ -55,11 +55,9 @@ namespace DallaFen
                         String workPlaceID = "";
                         if (Convert.ToString(json.WorkPlaceURL.Value).ToLower().Contains("/groups/"))
                         {
-                            // Takes the segment right after "/groups/", so ".../groups/123/about"
-                            // yields "123"; the match is case-insensitive but the split is not, so
-                            // an upper-case "/GROUPS/" leaves only one piece and indexing [1]
-                            // throws into the catch block.
-                            workPlaceID = json.WorkPlaceURL.Value.Split(new string[] { "/groups/" }, StringSplitOptions.None)[1].Split('/')[0];
+                            // Takes the segment right after "/groups/", in any case, so
+                            // ".../groups/123/about" yields "123".
+                            workPlaceID = System.Text.RegularExpressions.Regex.Split((string)json.WorkPlaceURL.Value, "/groups/", System.Text.RegularExpressions.RegexOptions.IgnoreCase)[1].Split('/')[0];
                         }
                         else
                         {
