@@ -98,7 +98,7 @@ namespace DallaFen
               return result;
             }
             result.Add("model", Utils.GetProperties<Item>());
-            result.Add("items", items.OrderBy(x => x.TimeTable));
+            result.Add("items", items.OrderBy(x => x.Date).ThenBy(x => x.TimeTable));
             result.Add("lastTime", lt);
             result.Add("status", "success");
             return result;
@@ -262,8 +262,8 @@ namespace DallaFen
               sTime = TimeZoneInfo.ConvertTimeFromUtc(sTime, swissTimeZone);
 
               item.Date = ttTime.Date.ToString(Utils.feedDateFormat);
-              // The string keeps the "hh:mm:ss" shape, which is why sorting by it as text gives
-              // timetable order.
+              // The string keeps the "hh:mm:ss" shape, which is why sorting by date, then by it
+              // as text, gives timetable order.
               item.TimeTable = ttTime.TimeOfDay.ToString();
               item.EstimateTimeTable = sTime.TimeOfDay.ToString();
               item.Origin = GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:Service", "ojp:OriginText", "ojp:Text", "#text" });
