@@ -202,7 +202,9 @@ namespace DallaFen
                 // ended earlier today are dropped.
                 DateTime defaultStartDateTime = DateTime.ParseExact(StartTime.Substring(11, 8), "HH:mm:ss", null);
                 DateTime defaultEndDateTime = DateTime.ParseExact("23:59:59", "HH:mm:ss", null);
-                string index = GetWeekOfMonthAsString(DateTime.ParseExact(StartTime.Substring(0, 10), "yyyy-MM-dd", null), System.Globalization.CultureInfo.CurrentCulture.Calendar);
+                // The window's date: the local date with a time zone, else the UTC date.
+                var today = DateTime.ParseExact(StartTime.Substring(0, 10), "yyyy-MM-dd", null);
+                string index = GetWeekOfMonthAsString(today, System.Globalization.CultureInfo.CurrentCulture.Calendar);
 
 
                 // Four alternatives: the event starts in the window, ends in the window, or spans
@@ -218,18 +220,16 @@ namespace DallaFen
                 string eventUri = string.IsNullOrEmpty(Resource) ? string.Format(baseUri + "me/calendar/events" + uri) : string.Format(baseUri + "users/" + Resource + "/calendar/events" + uri);
                 if (Utils.SendRequest(HttpMethod.Get, eventUri, out httpResponse, out errMsg, null, "", extraHeaders, null, null))
                 {
-                    // The window's date: the local date with a time zone, else the UTC date.
-                    var today = DateTime.ParseExact(StartTime.Substring(0, 10), "yyyy-MM-dd", null);
                     JArray meetingDetails = JArray.Parse((JObject.Parse(httpResponse)["value"]).ToString());
                     // Graph gives the address of the next page in @odata.nextLink.
-                    for (var nextLink = JObject.Parse(httpResponse)["@odata.nextLink"]; nextLink != null; nextLink = JObject.Parse(httpResponse)["@odata.nextLink"])
+                    for (var page = JObject.Parse(httpResponse); page["@odata.nextLink"] != null; meetingDetails.Merge(page["value"]))
                     {
-                        if (!Utils.SendRequest(HttpMethod.Get, nextLink.ToString(), out httpResponse, out errMsg, null, "", extraHeaders, null, null))
+                        if (!Utils.SendRequest(HttpMethod.Get, page["@odata.nextLink"].ToString(), out httpResponse, out errMsg, null, "", extraHeaders, null, null))
                         {
                             result.Add("message", errMsg);
                             return false;
                         }
-                        meetingDetails.Merge(JObject.Parse(httpResponse)["value"]);
+                        page = JObject.Parse(httpResponse);
                     }
 
                     // An empty value array returns false with a message and no status key.

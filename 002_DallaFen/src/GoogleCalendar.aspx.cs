@@ -213,7 +213,7 @@ namespace DallaFen
             try
             {
                 string Newtonsoft_Json_Web_Token_header = "{\"alg\":\"RS256\",\"typ\":\"JWT\"}",
-               jwtSignatureInput = Convert.ToBase64String(Encoding.UTF8.GetBytes(Newtonsoft_Json_Web_Token_header)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+               jwtSignatureInput = Utils.Base64UrlEncode(Encoding.UTF8.GetBytes(Newtonsoft_Json_Web_Token_header));
                 DateTime t0 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 // iat is whole seconds since the Unix epoch, taken in UTC so the local time zone
                 // cannot shift it. exp is one hour later, for example iat 1700000000 gives exp
@@ -224,11 +224,11 @@ namespace DallaFen
                 // that receives the assertion.
                 string payload = "{\"iss\":\"" + serviceAccount + "\",\"scope\":\"https://www.googleapis.com/auth/calendar.readonly\",\"aud\":\"https://www.googleapis.com/oauth2/v4/token\",\"exp\":" + exp + ",\"iat\":" + iat + "}";
 
-                // Each part is in base64url: no '=' padding, '-' for '+' and '_' for '/'.
+                // Each part is in base64url, as a JWT has it.
                 // The signing input is header and payload joined by '.', and the signature is
                 // computed over exactly these bytes, so the string must not change after this
                 // point.
-                jwtSignatureInput += "." + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                jwtSignatureInput += "." + Utils.Base64UrlEncode(Encoding.UTF8.GetBytes(payload));
 
                 using (RSACryptoServiceProvider rsaPrivate = CryptoUtils.DecodePrivateKey(privateKey))
                 {
@@ -236,12 +236,12 @@ namespace DallaFen
                     String unsignedToken = jwtSignatureInput;
                     // RS256 means an RSA signature over a SHA-256 hash of the signing input, and
                     // the header declares this algorithm.
-                    String signedToken = Convert.ToBase64String(
+                    String signedToken = Utils.Base64UrlEncode(
                         rsaPrivate.SignData(
                             Encoding.UTF8.GetBytes(unsignedToken),
                             CryptoConfig.MapNameToOID("SHA256")
                         )
-                    ).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                    );
 
                     String jwt = jwtSignatureInput + "." + signedToken;
 

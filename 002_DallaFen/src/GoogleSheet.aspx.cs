@@ -253,7 +253,7 @@ namespace DallaFen
             int headerIndex = 0;
             // Only the first ten columns are used, counted from the widest returned row, since the
             // API leaves off trailing empty cells.
-            int columnCount = data.Max(r => r?.Length ?? 0) > 10 ? 10 : data.Max(r => r?.Length ?? 0);
+            int columnCount = Math.Min(10, data.Max(r => r?.Length ?? 0));
 
             if (isHeader)
             {
@@ -420,7 +420,7 @@ namespace DallaFen
                 // are base64url-encoded and joined with ".", then signed.
                 var headerJson = "{\"alg\":\"RS256\",\"typ\":\"JWT\"}";
                 var headerBytes = Encoding.UTF8.GetBytes(headerJson);
-                var headerBase64 = Base64UrlEncode(headerBytes);
+                var headerBase64 = Utils.Base64UrlEncode(headerBytes);
 
                 var epoch = new DateTime(1970, 01, 01, 0, 0, 0, 0, DateTimeKind.Utc);
                 // iat is whole seconds since the Unix epoch, and exp is iat + 3600, so the
@@ -429,7 +429,7 @@ namespace DallaFen
                 // The scope is read-only, so the token cannot change the sheet.
                 var payloadJson = $@"{{""iss"":""{serviceAccount}"",""scope"":""https://www.googleapis.com/auth/spreadsheets.readonly"",""aud"":""https://www.googleapis.com/oauth2/v4/token"",""exp"":{iat + 3600},""iat"":{iat}}}";
                 var payloadBytes = Encoding.UTF8.GetBytes(payloadJson);
-                var payloadBase64 = Base64UrlEncode(payloadBytes);
+                var payloadBase64 = Utils.Base64UrlEncode(payloadBytes);
 
 
                 using (var rsa = CryptoUtils.DecodePrivateKey(privateKey)) // Use the converted RSA key
@@ -438,7 +438,7 @@ namespace DallaFen
                     var dataToSignBytes = Encoding.UTF8.GetBytes(dataToSign);
 
                     var signatureBytes = rsa.SignData(dataToSignBytes, CryptoConfig.MapNameToOID("SHA256"));
-                    var signatureBase64 = Base64UrlEncode(signatureBytes);
+                    var signatureBase64 = Utils.Base64UrlEncode(signatureBytes);
 
                     var jwt = $"{headerBase64}.{payloadBase64}.{signatureBase64}";
 
@@ -482,12 +482,6 @@ namespace DallaFen
             }
         }
 
-        private string Base64UrlEncode(byte[] input)
-        {
-            // Base64url form: the "=" padding is dropped, "+" becomes "-", and "/" becomes "_".
-            // Three bytes give four characters with no padding, and one byte gives two characters.
-            return Convert.ToBase64String(input).Split('=')[0].Replace('+', '-').Replace('/', '_');
-        }
         
          /// <summary>
          /// Gives the first and last digit run found anywhere in the string. For "A5:C12" that is

@@ -186,6 +186,13 @@ namespace DallaFen
             return zone == null ? string.Empty : zone.Id;
         }
 
+        public static string Base64UrlEncode(byte[] input)
+        {
+            // Base64url form: the "=" padding is dropped, "+" becomes "-", and "/" becomes "_".
+            // Three bytes give four characters with no padding, and one byte gives two characters.
+            return Convert.ToBase64String(input).Split('=')[0].Replace('+', '-').Replace('/', '_');
+        }
+
         public static string GetFilenameFromUrl(string url)
         {
             return Uri.TryCreate(url, UriKind.Absolute, out Uri uri) ? Path.GetFileName(uri.AbsolutePath) : string.Empty;
