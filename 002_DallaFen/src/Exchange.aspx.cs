@@ -150,15 +150,16 @@ namespace DallaFen
                     }
 
                     tzi = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
+                    var localTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi);
                     // The local clock time is written with a literal Z suffix. Because the Prefer
                     // header below asks Graph to return event times in the same zone, the filter
                     // bounds and the returned start/end values are compared on the same local
                     // clock.
-                    StartTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
-                    EndTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddT23:59:59.fffffffZ");
+                    StartTime = localTime.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
+                    EndTime = localTime.ToString("yyyy-MM-ddT23:59:59.fffffffZ");
                     // Weekday and day-of-month are those of the local date, as in StartTime.
-                    WeekDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).DayOfWeek.ToString().ToLower());
-                    MonthDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).Day.ToString().ToLower());
+                    WeekDays.Add(localTime.DayOfWeek.ToString().ToLower());
+                    MonthDays.Add(localTime.Day.ToString().ToLower());
                     extraHeaders = new Dictionary<string, string> {
                     { "Prefer", "outlook.timezone=\"" + timeZone + "\"" },
                     { "Authorization", "Bearer " + accesstoken }
@@ -174,10 +175,11 @@ namespace DallaFen
                     }
 
                     tzi = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
-                    StartTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
-                    EndTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).ToString("yyyy-MM-ddT23:59:59.fffffffZ");
-                    WeekDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).DayOfWeek.ToString().ToLower());
-                    MonthDays.Add(TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi).Day.ToString().ToLower());
+                    var localTime = TimeZoneInfo.ConvertTimeFromUtc(curTime, tzi);
+                    StartTime = localTime.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
+                    EndTime = localTime.ToString("yyyy-MM-ddT23:59:59.fffffffZ");
+                    WeekDays.Add(localTime.DayOfWeek.ToString().ToLower());
+                    MonthDays.Add(localTime.Day.ToString().ToLower());
                     extraHeaders = new Dictionary<string, string> {
                   { "Prefer", "outlook.timezone=\"" + timeZone + "\"" },
                   { "Authorization", "Bearer " + accesstoken }
@@ -220,9 +222,10 @@ namespace DallaFen
                 string eventUri = string.IsNullOrEmpty(Resource) ? string.Format(baseUri + "me/calendar/events" + uri) : string.Format(baseUri + "users/" + Resource + "/calendar/events" + uri);
                 if (Utils.SendRequest(HttpMethod.Get, eventUri, out httpResponse, out errMsg, null, "", extraHeaders, null, null))
                 {
-                    JArray meetingDetails = JArray.Parse((JObject.Parse(httpResponse)["value"]).ToString());
+                    var page = JObject.Parse(httpResponse);
+                    JArray meetingDetails = JArray.Parse((page["value"]).ToString());
                     // Graph gives the address of the next page in @odata.nextLink.
-                    for (var page = JObject.Parse(httpResponse); page["@odata.nextLink"] != null; meetingDetails.Merge(page["value"]))
+                    for (; page["@odata.nextLink"] != null; meetingDetails.Merge(page["value"]))
                     {
                         if (!Utils.SendRequest(HttpMethod.Get, page["@odata.nextLink"].ToString(), out httpResponse, out errMsg, null, "", extraHeaders, null, null))
                         {
