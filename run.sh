@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")"
 root="$PWD"
-if [ ! -f web/bin/DallaFen.dll ] || [ -n "$(find 001_DallaFen 002_DallaFen stubs web -name '*.cs*' -newer web/bin/DallaFen.dll)" ]; then
+if [ ! -f web/bin/DallaFen.dll ] || [ -n "$(find stubs web -name '*.cs*' -newer web/bin/DallaFen.dll)" ]; then
     dotnet build web/DallaFen.csproj
 fi
 mkdir -p data /tmp/dallafen-nginx
