@@ -32,9 +32,7 @@ namespace DallaFen
 
                 if (requestData != null && Utils.ValidateJsonProperties(requestData, GetInputFields(), out errorMsg))
                 {
-                    string page = "";
-
-                    page = Convert.ToString(requestData.FacebookURL.Value).ToLower().Contains("https://www.facebook.com/")
+                    string page = Convert.ToString(requestData.FacebookURL.Value).ToLower().Contains("https://www.facebook.com/")
                         ? System.Text.RegularExpressions.Regex.Split((string)requestData.FacebookURL.Value, @"https://www\.facebook\.com/", System.Text.RegularExpressions.RegexOptions.IgnoreCase)[1].Split('/')[0]
                         : requestData.FacebookURL.Value;
                     string token = "";
@@ -115,9 +113,9 @@ namespace DallaFen
                                 // The short form of the serialized items serves as the change
                                 // marker; it is compared with the caller's lastTime and returned
                                 // as the new lastTime.
-                                string DataJson = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
+                                string newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
                                 //********** Check DATA CHANGE ***********
-                                if (requestData.lastTime != null && DataJson == requestData.lastTime.Value.ToString())
+                                if (requestData.lastTime != null && newLastTime == requestData.lastTime.Value.ToString())
                                 {
                                     // An unchanged feed returns before the group lookup, so no
                                     // items or model are sent.
@@ -132,10 +130,10 @@ namespace DallaFen
                                     }
                                     return result;
                                 }
-                                string gAPIUrl = baseFacebookURL + page + "?fields=name,description,privacy,member_count&access_token=" + token;
+                                string groupUrl = baseFacebookURL + page + "?fields=name,description,privacy,member_count&access_token=" + token;
                                 // A failed group lookup still returns the items, only without a
                                 // group name.
-                                if (Utils.SendRequest(HttpMethod.Get, gAPIUrl, out dataFacebook, out errorMsg))
+                                if (Utils.SendRequest(HttpMethod.Get, groupUrl, out dataFacebook, out errorMsg))
                                 {
                                     if (dataFacebook != null && dataFacebook["name"] != null && dataFacebook["name"].Value != null)
                                     {
@@ -146,7 +144,7 @@ namespace DallaFen
 
                                 result.Add("model", Utils.GetProperties<Item>());
                                 result.Add("items", items);
-                                result.Add("lastTime", DataJson);
+                                result.Add("lastTime", newLastTime);
                                 result.Add("status", "success");
                                 return result;
                             }

@@ -74,8 +74,8 @@ namespace DallaFen
                             dataWorkPlace = JsonConvert.DeserializeObject(responseString);
                             if (dataWorkPlace != null && dataWorkPlace["data"] != null)
                             {
-                                String fileName = "Group_";
-                                string groupFolder = Path.Combine(path, fileName + workPlaceID);
+                                String folderName = "Group_";
+                                string groupFolder = Path.Combine(path, folderName + workPlaceID);
                                 // The group ID comes from the request, so the combined folder is
                                 // checked to stay under path before any download writes into it.
                                 if (!IsInsideFolder(path, groupFolder))
@@ -87,7 +87,7 @@ namespace DallaFen
                                 // path and DataFeedPath are changed on the instance, so later
                                 // calls on this same page object build on the group folder.
                                 path = groupFolder;
-                                DataFeedPath = DataFeedPath + "/" + fileName + workPlaceID;
+                                DataFeedPath = DataFeedPath + "/" + folderName + workPlaceID;
 
                                 List<Item> items = new List<Item>();
                                 // Counting starts at 1 so at most FeedLimit posts are kept; later
@@ -99,18 +99,18 @@ namespace DallaFen
                                     string dateTime = feed.created_time.ToString();
                                     if (totalCount <= FeedLimit)
                                     {
-                                        string localFilePath = "";
-                                        string filename = "";
+                                        string imagePath = "";
+                                        string fileName = "";
                                         string attachmentURL = "";
                                         if (feed.attachments != null && feed.attachments["data"] != null)
                                         {
                                             // Only the first attachment of a post is downloaded; a
                                             // failed download leaves AttachmentURL empty rather
                                             // than failing the feed.
-                                            GetAttachmentURL(feed.attachments["data"][0], out localFilePath, out filename);
-                                            if (Utils.DownloadFile(localFilePath, filename, path, ref errorMsg))
+                                            GetAttachmentURL(feed.attachments["data"][0], out imagePath, out fileName);
+                                            if (Utils.DownloadFile(imagePath, fileName, path, ref errorMsg))
                                             {
-                                                attachmentURL = DataFeedPath + "/" + filename;
+                                                attachmentURL = DataFeedPath + "/" + fileName;
                                             }
                                         }
 
@@ -128,12 +128,12 @@ namespace DallaFen
 
                                 // The fingerprint is taken before the group name is added, so a
                                 // renamed group alone does not count as a change.
-                                string id = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
+                                string newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
                                 if (json.lastTime != null)
                                 {
                                     // A client that sends back the previous lastTime gets only
                                     // noChanges, skipping the second request for the group name.
-                                    if (!String.IsNullOrEmpty(json.lastTime.Value) && id == json.lastTime.Value.ToString()) {
+                                    if (!String.IsNullOrEmpty(json.lastTime.Value) && newLastTime == json.lastTime.Value.ToString()) {
                                         result.Add("noChanges", "true");
                                         result.Add("status", "success");
                                         if (Utils.isDebug)
@@ -151,18 +151,14 @@ namespace DallaFen
                                 {
                                     if (dataWorkPlace != null && dataWorkPlace["name"] != null && dataWorkPlace["name"].Value != null)
                                     {
-                                        // ToList copies the list but not the Item objects, so
-                                        // setting GroupName here also updates the entries in
-                                        // items.
-                                        List<Item> fitems = items.ToList();
-                                        fitems.ForEach(c =>
+                                        items.ForEach(c =>
                                         {
                                             c.GroupName = dataWorkPlace["name"].Value;
                                         });
                                     }
                                     result.Add("model", Utils.GetProperties<Item>());
                                     result.Add("items", items);
-                                    result.Add("lastTime", id);
+                                    result.Add("lastTime", newLastTime);
                                     result.Add("status", "success");
 
                                     return result;

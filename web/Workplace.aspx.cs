@@ -17,7 +17,7 @@ namespace DallaFen
     public partial class Workplace : Page, System.Web.SessionState.IRequiresSessionState
     {
         private string baseWorkPlaceURL = "https://graph.workplace.com/";
-        private string wpFields = $"id,message,full_picture,picture,created_time,from,message_tags,permalink_url,updated_time,icon,link,name,object_id,properties,formatting,attachments,actions";
+        private string wpFields = "id,message,full_picture,picture,created_time,from,message_tags,permalink_url,updated_time,icon,link,name,object_id,properties,formatting,attachments,actions";
         private string errorMsg = "";
         private string path = $@"{ConfigurationManager.AppSettings["DataPath"]}Connectors\\WorkPlace\";
         private string DataFeedPath = "BRILAREN_CONTENT/Connectors/WorkPlace";
