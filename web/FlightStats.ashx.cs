@@ -97,7 +97,7 @@ namespace DallaFen
                     // "fields" query, so the four inputs there are the ones required here.
                     if (body != null && Utils.ValidateJsonProperties(body, GetInputFields(), out errMsg))
                     {
-                        string API_KEY = body.Appkey.Value.ToString();
+                        string Appkey = body.Appkey.Value.ToString();
                         string AppId = body.AppId.Value.ToString();
                         string AirportCode = body.AirportCode.Value.ToString();
                         // Any value containing "arr" in any case selects arrivals; every other
@@ -107,9 +107,8 @@ namespace DallaFen
                         // the empty string never equals a hash, so the full list is always
                         // returned.
                         string lastTime = body.lastTime != null ? body.lastTime.Value.ToString() : "";
-                        var url = "";
                         // The credentials travel in the query string of the request URL.
-                        url = apiUrl + AirportCode + "/" + ArrivalsOrDepartures + "?appId=" + AppId + "&appKey=" + API_KEY + "&requestedFields=" + requestedFields +
+                        var url = apiUrl + AirportCode + "/" + ArrivalsOrDepartures + "?appId=" + AppId + "&appKey=" + Appkey + "&requestedFields=" + requestedFields +
                                 "&lateMinutes=15&sortFields=" + sortFields;
                         string responseData;
                         if (Utils.SendRequest(System.Net.Http.HttpMethod.Get, url, out responseData, out errMsg))
@@ -121,8 +120,7 @@ namespace DallaFen
                             {
                                 foreach (JObject item in rsJson["fidsData"].ToObject<List<JObject>>())
                                 {
-                                    Item nObj = null;
-                                    nObj = new Item
+                                    Item flight = new Item
                                     {
                                         lastUpdatedTime = item["lastUpdatedTime"] == null ? "" : item["lastUpdatedTime"].ToString(),
                                         airlineName = item["airlineName"] == null ? "" : item["airlineName"].ToString(),
@@ -150,10 +148,10 @@ namespace DallaFen
                                     // A logo is saved under the airline name, so flights of the
                                     // same airline share one file. If the download fails, the item
                                     // keeps the remote URL from the feed.
-                                    if (Utils.DownloadFile(nObj.airlineLogoUrlPng, nObj.airlineName + ".png", _filePath, ref errMsg))
-                                        nObj.airlineLogoUrlPng = _dataFeedPath + "/" + nObj.airlineName + ".png";
+                                    if (Utils.DownloadFile(flight.airlineLogoUrlPng, flight.airlineName + ".png", _filePath, ref errMsg))
+                                        flight.airlineLogoUrlPng = _dataFeedPath + "/" + flight.airlineName + ".png";
 
-                                    items.Add(nObj);
+                                    items.Add(flight);
                                 }
 
                                 // The hash is taken over the items after logo paths are rewritten.

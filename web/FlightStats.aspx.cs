@@ -96,17 +96,17 @@ namespace DallaFen
                 List<Item> items = new List<Item>();
                 using (var reader = new System.IO.StreamReader(Request.InputStream))
                 {
-                    dynamic myobj = JObject.Parse(reader.ReadToEnd());
+                    dynamic body = JObject.Parse(reader.ReadToEnd());
 
                     // Validation runs against the same field list reported to screens, so adding a
                     // field there also makes it required here when not optional.
-                    if (!Utils.ValidateJsonProperties(myobj, GetInputFields(), out errMsg))
+                    if (!Utils.ValidateJsonProperties(body, GetInputFields(), out errMsg))
                     { result.Add("message", errMsg); return result; }
 
-                    string Appkey = myobj["Appkey"].Value.ToString();
-                    string AppId = myobj["AppId"].Value.ToString();
-                    string AirportCode = myobj["AirportCode"].Value.ToString();
-                    string TimeWindowEnd = (myobj["TimeWindowEnd"] == null ? "" : myobj["TimeWindowEnd"].Value.ToString());
+                    string Appkey = body["Appkey"].Value.ToString();
+                    string AppId = body["AppId"].Value.ToString();
+                    string AirportCode = body["AirportCode"].Value.ToString();
+                    string TimeWindowEnd = (body["TimeWindowEnd"] == null ? "" : body["TimeWindowEnd"].Value.ToString());
 
                     if (!string.IsNullOrEmpty(TimeWindowEnd))
                     {
@@ -121,11 +121,11 @@ namespace DallaFen
 
                     // Any value containing "arr" in any case selects arrivals; every other value,
                     // including a misspelling, selects departures.
-                    string ArrivalsOrDepartures = (myobj["ArrivalsOrDepartures"].Value.ToLower().ToString().Contains("arr") ? "arrivals" : "departures");
+                    string ArrivalsOrDepartures = (body["ArrivalsOrDepartures"].Value.ToLower().ToString().Contains("arr") ? "arrivals" : "departures");
 
                     // lastTime is optional; when absent it is empty, which cannot match a computed
                     // marker unless that marker is also empty, so the full board is returned.
-                    string lastTime = (myobj["lastTime"] == null ? "" : myobj["lastTime"].Value.ToString());
+                    string lastTime = (body["lastTime"] == null ? "" : body["lastTime"].Value.ToString());
 
 
                     string url = "";
@@ -200,9 +200,9 @@ namespace DallaFen
                             // so any change in any field, including the rewritten logo path,
                             // yields a new marker; a screen that sends back the same value as
                             // lastTime gets only noChanges.
-                            string currentTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
+                            string newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
 
-                            if (lastTime == currentTime)
+                            if (lastTime == newLastTime)
                             {
                                 // The result is replaced rather than added to, so nothing gathered
                                 // earlier in this request is sent with a no-change reply.
@@ -216,7 +216,7 @@ namespace DallaFen
                             // columns.
                             result.Add("model", Utils.GetProperties<Item>());
                             result.Add("items", items);
-                            result.Add("lastTime", currentTime);
+                            result.Add("lastTime", newLastTime);
                             result.Add("status", "success");
                             return result;
 
