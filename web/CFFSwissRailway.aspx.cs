@@ -77,11 +77,11 @@ namespace DallaFen
           if (GetTrainSchedule(apiKey, stationCode, departer_arrival, out var items))
           {
             // check changes
-            var lt = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
+            var newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
             // The fingerprint is taken over the list in response order, before the timetable sort,
             // so a caller that sends back the last lastTime gets only noChanges until the service
             // returns a different set or order.
-            if (lastTime == lt)
+            if (lastTime == newLastTime)
             {
               result = new Dictionary<string, object>
               {
@@ -99,7 +99,7 @@ namespace DallaFen
             }
             result.Add("model", Utils.GetProperties<Item>());
             result.Add("items", items.OrderBy(x => x.Date).ThenBy(x => x.TimeTable));
-            result.Add("lastTime", lt);
+            result.Add("lastTime", newLastTime);
             result.Add("status", "success");
             return result;
           }
@@ -251,21 +251,21 @@ namespace DallaFen
                 // level is missing, so an incomplete stop event still yields an item.
                 return keys.Aggregate(token, (current, key) => current?[key])?.ToString() ?? string.Empty;
               }
-              string safeKey = departer_arrival.Contains("arr") ? "ServiceArrival" : "ServiceDeparture";
+              string serviceKey = departer_arrival.Contains("arr") ? "ServiceArrival" : "ServiceDeparture";
               // Both times come from the same ServiceArrival or ServiceDeparture node; any stop
               // event type containing "arr" reads arrivals, every other value reads departures. A
               // missing or unparsable time leaves DateTime.MinValue, which later formats as
               // 01:00:00.
-              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + safeKey, "ojp:TimetabledTime" }), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var ttTime);
-              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + safeKey, "ojp:EstimatedTime" }), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var sTime);
-              ttTime = TimeZoneInfo.ConvertTimeFromUtc(ttTime, swissTimeZone);
-              sTime = TimeZoneInfo.ConvertTimeFromUtc(sTime, swissTimeZone);
+              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + serviceKey, "ojp:TimetabledTime" }), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var timetabledTime);
+              DateTime.TryParse(GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:" + serviceKey, "ojp:EstimatedTime" }), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var estimatedTime);
+              timetabledTime = TimeZoneInfo.ConvertTimeFromUtc(timetabledTime, swissTimeZone);
+              estimatedTime = TimeZoneInfo.ConvertTimeFromUtc(estimatedTime, swissTimeZone);
 
-              item.Date = ttTime.Date.ToString(Utils.feedDateFormat);
+              item.Date = timetabledTime.Date.ToString(Utils.feedDateFormat);
               // The string keeps the "hh:mm:ss" shape, which is why sorting by date, then by it
               // as text, gives timetable order.
-              item.TimeTable = ttTime.TimeOfDay.ToString();
-              item.EstimateTimeTable = sTime.TimeOfDay.ToString();
+              item.TimeTable = timetabledTime.TimeOfDay.ToString();
+              item.EstimateTimeTable = estimatedTime.TimeOfDay.ToString();
               item.Origin = GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:Service", "ojp:OriginText", "ojp:Text", "#text" });
               item.Destination = GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:Service", "ojp:DestinationText", "ojp:Text", "#text" });
               item.Platform = GetSafeString(stopEvent, new[] { "ojp:StopEvent", "ojp:ThisCall", "ojp:CallAtStop", "ojp:PlannedQuay", "ojp:Text", "#text" });
@@ -276,7 +276,7 @@ namespace DallaFen
               // difference and shows as On Time. Timetabled 10:00:00 with estimate 10:03:30 gives
               // "Delay 00:03:30"; a 59-second lag is still On Time. A missing estimate also reads
               // as On Time.
-              item.Mark = sTime.TimeOfDay.TotalSeconds - ttTime.TimeOfDay.TotalSeconds < 60 ? @"On Time" : $@"Delay {sTime.TimeOfDay - ttTime.TimeOfDay}";
+              item.Mark = estimatedTime.TimeOfDay.TotalSeconds - timetabledTime.TimeOfDay.TotalSeconds < 60 ? @"On Time" : $@"Delay {estimatedTime.TimeOfDay - timetabledTime.TimeOfDay}";
               result.Add(item);
             }
             // A station with no stop events gives an empty board.
