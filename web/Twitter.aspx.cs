@@ -93,24 +93,24 @@ namespace DallaFen
                     var credentials = jsonObj.Key.Value + ":" + jsonObj.Secret.Value;
                     // For the client-credentials grant, the Basic token is the Base64 of
                     // "key:secret" in UTF-8.
-                    var token1 = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials));
+                    var basicToken = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials));
 
-                    if (Utils.SendRequest(HttpMethod.Post, oAuthURL, out oAuthObj, out errorMsg, "grant_type=client_credentials", "application/x-www-form-urlencoded", null, "Basic", token1))
+                    if (Utils.SendRequest(HttpMethod.Post, oAuthURL, out oAuthObj, out errorMsg, "grant_type=client_credentials", "application/x-www-form-urlencoded", null, "Basic", basicToken))
                     {
-                        string oAKey = oAuthObj.access_token;
+                        string accessToken = oAuthObj.access_token;
                         // The query drops retweets, replies and quotes and asks for at most
                         // dataFeedXCount posts, so only the account's own original posts come
                         // back.
                         var tweetQuery = tweetURL + dataFeedXCount + "&query=" + HttpUtility.UrlEncode("-is:retweet -is:reply -is:quote ") + "(from:" + username + ")";
 
                         Dictionary<string, string> headers = new Dictionary<string, string>();
-                        headers.Add("Authorization", "Bearer " + oAKey);
+                        headers.Add("Authorization", "Bearer " + accessToken);
 
                         string responseJson = string.Empty;
                         string ProfileURL = string.Empty;
                         if (Utils.SendRequest(HttpMethod.Get, tweetQuery, out responseJson, out errorMsg, null, "", headers))
                         {
-                            List<Item> itemArr = new List<Item>();
+                            List<Item> items = new List<Item>();
                             var userName = string.Empty;
                             var displayName = string.Empty;
                             string attachmentUrl = string.Empty;
@@ -123,21 +123,21 @@ namespace DallaFen
                             // The author id is read from the first post only. The from: filter
                             // means every returned post has the same author.
                             var userQuery = baseURL + "users?ids=" + tweetObj["data"][0]["author_id"] + "&user.fields=created_at,description,entities,id,location,name,pinned_tweet_id,profile_image_url,protected,url,username,verified,withheld&expansions=pinned_tweet_id";
-                            string responseJson2=string.Empty;
-                            if (Utils.SendRequest(HttpMethod.Get, userQuery, out responseJson2, out errorMsg, null, "", headers))
+                            string userResponseJson=string.Empty;
+                            if (Utils.SendRequest(HttpMethod.Get, userQuery, out userResponseJson, out errorMsg, null, "", headers))
                             {
-                                var userObj = JObject.Parse(responseJson2);
-                                var ProfileImagePath = userObj["data"][0]["profile_image_url"].ToString();
-                                string filename2 = Utils.GetFilenameFromUrl(ProfileImagePath);
+                                var userObj = JObject.Parse(userResponseJson);
+                                var profileImageUrl = userObj["data"][0]["profile_image_url"].ToString();
+                                string profileImageFileName = Utils.GetFilenameFromUrl(profileImageUrl);
                                 // The profile image goes into a "Profile" subfolder, kept apart
                                 // from the post photos that are saved directly under the user's
                                 // folder.
-                                Utils.DownloadFile(ProfileImagePath, filename2, Path.Combine(path, "Profile"), ref errorMsg);
+                                Utils.DownloadFile(profileImageUrl, profileImageFileName, Path.Combine(path, "Profile"), ref errorMsg);
                                 userName = userObj["data"][0]["username"].ToString();
                                 displayName = userObj["data"][0]["name"].ToString();
                                 // The item stores the local data-feed path of the downloaded
                                 // image, not the remote profile image URL.
-                                ProfileURL = DataFeedPath + "/Profile/" + filename2;
+                                ProfileURL = DataFeedPath + "/Profile/" + profileImageFileName;
                             }
 
                             else
@@ -167,7 +167,7 @@ namespace DallaFen
                                         attachmentUrl = DataFeedPath + "/" + filename;
                                     }
                                 }
-                                itemArr.Add(new Item()
+                                items.Add(new Item()
                                 {
                                     TweetBody = Utils.RemoveUrls(Utils.ReplaceNewlines(obj["text"].ToString())),
                                     CreatedAt = Convert.ToDateTime(obj["created_at"].ToString()).ToString(Utils.feedDateTimeFormat),
@@ -184,7 +184,7 @@ namespace DallaFen
                             // The change marker is derived from the whole serialized item list,
                             // not from a timestamp. A new post, or a like, impression or retweet
                             // count that moves, gives a new marker and the feed is sent again.
-                            var newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(itemArr));
+                            var newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
                             // A request without lastTime, such as the first fetch, always gets the
                             // full item list. When the marker matches, the response carries
                             // "noChanges" and no items, model or lastTime.
@@ -200,7 +200,7 @@ namespace DallaFen
                                 }
                             }
                             result.Add("model", Utils.GetProperties<Item>());
-                            result.Add("items", itemArr);
+                            result.Add("items", items);
                             result.Add("lastTime", newLastTime);
                             result.Add("status", "success");
                         }
