@@ -13,7 +13,7 @@ namespace DallaFen
 {
     public partial class Exchange : System.Web.UI.Page
     {
-        public static int MinRefresh = Int32.Parse("900000");
+        public static int MinRefresh = 900000;
         public static string TimeZoneId = "";
 
         protected void Page_Load(object sender, EventArgs e)
@@ -82,7 +82,7 @@ namespace DallaFen
                     // below.
                     dynamic jsonObj = JObject.Parse(requestJson);
 
-                    string accesstoken = string.Empty;
+                    string accessToken = string.Empty;
                     // The validator fills errMsg on failure, and that text is what the client
                     // receives.
                     if (jsonObj != null && Utils.ValidateJsonProperties(jsonObj, GetInputFields(), out errMsg))
@@ -90,12 +90,12 @@ namespace DallaFen
                         string Resource = jsonObj.Resource == null ? string.Empty : jsonObj.Resource.Value;
                         string TimeZone = jsonObj.TimeZone == null ? string.Empty : jsonObj.TimeZone.Value.Trim().ToLower();
 
-                        if (Utils.GetAccessToken(jsonObj.ClientId.Value, jsonObj.Login.Value, jsonObj.Password.Value, out accesstoken, out errMsg, "https://graph.microsoft.com/.default"))
+                        if (Utils.GetAccessToken(jsonObj.ClientId.Value, jsonObj.Login.Value, jsonObj.Password.Value, out accessToken, out errMsg, "https://graph.microsoft.com/.default"))
                         {
                             // The client sends lastTime back from the previous response. When
                             // absent, it becomes empty, which forces a full feed.
-                            string isLastTime = jsonObj.lastTime == null ? "" : jsonObj.lastTime.Value.ToString();
-                            GetExchangeData(accesstoken, Resource, isLastTime, TimeZone, out result);
+                            string lastTime = jsonObj.lastTime == null ? "" : jsonObj.lastTime.Value.ToString();
+                            GetExchangeData(accessToken, Resource, lastTime, TimeZone, out result);
                             return result;
                         }
                         else
@@ -121,7 +121,7 @@ namespace DallaFen
             return result;
         }
 
-        private bool GetExchangeData(string accesstoken, string Resource, string lastTime, string inputTimeZone, out Dictionary<string, Object> result)
+        private bool GetExchangeData(string accessToken, string Resource, string lastTime, string inputTimeZone, out Dictionary<string, Object> result)
         {
             result = new Dictionary<string, object>();
             TimeZoneInfo tzi = null;
@@ -162,7 +162,7 @@ namespace DallaFen
                     MonthDays.Add(localTime.Day.ToString().ToLower());
                     extraHeaders = new Dictionary<string, string> {
                     { "Prefer", "outlook.timezone=\"" + timeZone + "\"" },
-                    { "Authorization", "Bearer " + accesstoken }
+                    { "Authorization", "Bearer " + accessToken }
                 };
                 }
                 else if (!string.IsNullOrEmpty(TimeZoneId))
@@ -182,7 +182,7 @@ namespace DallaFen
                     MonthDays.Add(localTime.Day.ToString().ToLower());
                     extraHeaders = new Dictionary<string, string> {
                   { "Prefer", "outlook.timezone=\"" + timeZone + "\"" },
-                  { "Authorization", "Bearer " + accesstoken }
+                  { "Authorization", "Bearer " + accessToken }
                 };
                 }
                 else if (string.IsNullOrEmpty(inputTimeZone) && string.IsNullOrEmpty(TimeZoneId)) // while doing preview, without passing any parameters
@@ -196,7 +196,7 @@ namespace DallaFen
                     WeekDays.Add(curTime.AddDays(1).DayOfWeek.ToString().ToLower());
                     MonthDays.Add(curTime.Day.ToString().ToLower());
                     MonthDays.Add(curTime.AddDays(1).Day.ToString().ToLower());
-                    extraHeaders = new Dictionary<string, string> { { "Authorization", "Bearer " + accesstoken } };
+                    extraHeaders = new Dictionary<string, string> { { "Authorization", "Bearer " + accessToken } };
                 }
                 // The HH:mm:ss part of StartTime becomes the lower bound for recurring-meeting
                 // times of day. In the no-timezone branch it is always 00:00:00, so the whole day
@@ -245,7 +245,7 @@ namespace DallaFen
                     {
                         foreach (var eachMeeting in meetingDetails)
                         {
-                            Item item = null; int count = 1; int firstDay = 0;
+                            int count = 1; int firstDay = 0;
 
                             bool isAllDay = Convert.ToBoolean(eachMeeting["isAllDay"]);
                             // Only the time of day is kept. Convert.ToDateTime on the bare time
@@ -263,12 +263,12 @@ namespace DallaFen
                             {
                                 var pattern = eachMeeting["recurrence"]["pattern"]["type"].ToString();
                                 DateTime.TryParse(eachMeeting["recurrence"]["range"]["startDate"].ToString(), out DateTime startDateTime);
-                                var Edate = DateTime.TryParse(eachMeeting["recurrence"]["range"]["endDate"].ToString(), out DateTime endDateTime);
+                                var hasEndDate = DateTime.TryParse(eachMeeting["recurrence"]["range"]["endDate"].ToString(), out DateTime endDateTime);
                                 bool isValidMeeting = eachMeeting["type"].ToString().Contains("seriesMaster");
                                 // An end date that fails to parse, or parses to DateTime.MinValue,
                                 // is treated as an open-ended series. Series that have not started
                                 // yet are excluded.
-                                bool extractDates = isValidMeeting && (today >= startDateTime && (!Edate || today <= endDateTime || endDateTime == DateTime.MinValue));
+                                bool extractDates = isValidMeeting && (today >= startDateTime && (!hasEndDate || today <= endDateTime || endDateTime == DateTime.MinValue));
                                 // All-day meetings pass all three time-of-day tests. Otherwise a
                                 // meeting qualifies if it starts in the window, ends in it, or is
                                 // still running at the window's start.
@@ -393,7 +393,7 @@ namespace DallaFen
                                         // occurrence; with count 0 the loop adds nothing.
                                         for (int i = firstDay; i < firstDay + count; i++)
                                         {
-                                            var meetingItem = new Item
+                                            var item = new Item
                                             {
                                                 Subject = eachMeeting["subject"]?.ToString(),
                                                 Body = eachMeeting["body"]["content"]?.ToString(),
@@ -406,8 +406,6 @@ namespace DallaFen
                                                 Organizer = string.IsNullOrEmpty(eachMeeting["organizer"]["emailAddress"]["name"]?.ToString()) ? eachMeeting["organizer"]["emailAddress"]["address"]?.ToString() : eachMeeting["organizer"]["emailAddress"]["name"]?.ToString()
                                             };
 
-                                            item = meetingItem;
-                                            
                                             foreach (var attendee in eachMeeting["attendees"])
                                             {
                                                 item.Attendees += attendee["emailAddress"]["name"]?.ToString() + " " + attendee["emailAddress"]["address"]?.ToString() + ", ";
@@ -419,17 +417,14 @@ namespace DallaFen
                                             }
 
                                             // add meeting item details to meetingsList
-                                            if (item != null)
-                                            {
-                                                meetingsList.Add(item);
-                                            }
+                                            meetingsList.Add(item);
                                         }
                                     }
                                 }
                             }
                             else
                             {
-                                var meetingItem = new Item
+                                var item = new Item
                                 {
                                     Subject = eachMeeting["subject"]?.ToString(),
                                     Body = eachMeeting["body"]["content"]?.ToString(),
@@ -442,8 +437,6 @@ namespace DallaFen
                                     Organizer = string.IsNullOrEmpty(eachMeeting["organizer"]["emailAddress"]["name"]?.ToString()) ? eachMeeting["organizer"]["emailAddress"]["address"]?.ToString() : eachMeeting["organizer"]["emailAddress"]["name"]?.ToString()
                                 };
 
-                                item = meetingItem;
-                                
                                 foreach (var attendee in eachMeeting["attendees"])
                                 {
                                     item.Attendees += attendee["emailAddress"]["name"]?.ToString() + " " + attendee["emailAddress"]["address"]?.ToString() + ", ";
@@ -452,10 +445,7 @@ namespace DallaFen
                                 {
                                     item.Attendees = item.Attendees.TrimEnd(',', ' ');
                                 }
-                                if (item != null)
-                                {
-                                    meetingsList.Add(item);
-                                }
+                                meetingsList.Add(item);
                             }
 
                              
