@@ -68,7 +68,7 @@ namespace DallaFen
                             // checks the last feed request, not its image downloads.
                             if (lstMyFeed.Count > 0 && string.IsNullOrEmpty(errMsg))
                             {
-                                List<Item> feeds_Json = new List<Item>();
+                                List<Item> items = new List<Item>();
                                 foreach (var feedDesc in lstMyFeed)
                                 {
                                     string profileImageUrl = string.Empty;
@@ -89,7 +89,7 @@ namespace DallaFen
                                             profileImageUrl = $"{_dataFeedPath}/" + feedDesc.CurrentUserID + "/Profiles" + "/" + feedDesc.Sender_id + extension;
                                         }
                                     }
-                                    feeds_Json.Add(new Item()
+                                    items.Add(new Item()
                                     {
                                         RichMessage = feedDesc.OriginalRichMessage,
                                         Group = groupName,
@@ -101,12 +101,12 @@ namespace DallaFen
                                         ProfileURL = profileImageUrl
                                     });
                                 }
-                                if (feeds_Json.Count > 0)
+                                if (items.Count > 0)
                                 {
                                     // lastTime is a short form of the serialized items. The client
                                     // echoes it back, and equality means the visible feed is
                                     // unchanged.
-                                    string lastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(feeds_Json));
+                                    string lastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
                                     //Check for Refresh Action
                                     if (body.lastTime != null && !string.IsNullOrEmpty(body.lastTime.Value))
                                     {
@@ -120,12 +120,12 @@ namespace DallaFen
                                         }
                                     }
                                     result.Add("model", Utils.GetProperties<Item>());
-                                    result.Add("items", feeds_Json);
+                                    result.Add("items", items);
                                     result.Add("lastTime", lastTime);
                                     result.Add("status", "success");
                                     return result;
                                 }
-                                else result.Add("message", $"data feed is empty.");
+                                else result.Add("message", "data feed is empty.");
                             }
                             else result.Add("message", errMsg);
                         }
@@ -152,14 +152,14 @@ namespace DallaFen
             List<ClsExtracted_MyFeed> lstMyFeed = new List<ClsExtracted_MyFeed>();
             Cls_Group_Feed.Root _myFeedData = null;
             Cls_Group_Feed.Root root = new Cls_Group_Feed.Root { messages = new List<Cls_Group_Feed.Message>(), references = new List<Reference>() };
-            string id = string.Empty;
+            string olderThan = string.Empty;
 
             // The first request of each call must go out without an older_than suffix.
             reCall = false;
 
             int recordCount = 0;
             string currentUserId = string.Empty;
-            while (GetMyFeedResponse(clientId, userName, password, engageAccessToken, out _myFeedData, groupId, id, out recordCount))
+            while (GetMyFeedResponse(clientId, userName, password, engageAccessToken, out _myFeedData, groupId, olderThan, out recordCount))
             {
                 // A successful call always sets the data, but the loop also stops on null.
                 if (_myFeedData is null)
@@ -173,17 +173,17 @@ namespace DallaFen
                 // storage folders.
                 currentUserId = _myFeedData.meta.current_user_id.ToString();
                 // recordCount is the page size before replies were filtered out. A page with fewer
-                // than 20 raw messages is taken as the last one. FeedLimit caps the total
+                // than FeedLimit raw messages is taken as the last one. FeedLimit caps the total
                 // gathered. Example: if 20 are returned and 14 kept, the loop asks for an older
                 // page and then has 14 so far.
-                if (root.messages.Count >= FeedLimit || recordCount <= 19)
+                if (root.messages.Count >= FeedLimit || recordCount < FeedLimit)
                 {
                     break;
                 }
 
                 // The next page starts below the id of the oldest message of this page, kept or
                 // not. This is appended to the URL only when reCall is set.
-                id = "&older_than=" + oldestMessageId.ToString();
+                olderThan = "&older_than=" + oldestMessageId.ToString();
                 _myFeedData.messages.Clear();
                 reCall = true;
             }
@@ -242,7 +242,7 @@ namespace DallaFen
         /// Fetches one page, filters out replies, and resolves SharePoint images to locally
         /// downloaded copies. A false return ends paging, with errMsg holding the reason.
         /// </summary>
-        private bool GetMyFeedResponse(string clientId, string userName, string password, string engageAccessToken, out Cls_Group_Feed.Root _myFeedData, double groupId, string Id, out int recordCount)
+        private bool GetMyFeedResponse(string clientId, string userName, string password, string engageAccessToken, out Cls_Group_Feed.Root _myFeedData, double groupId, string olderThan, out int recordCount)
         {
             _myFeedData = null;
             recordCount = 0;
@@ -254,12 +254,12 @@ namespace DallaFen
                 string graphAccessToken = "";
                 // groupId 0 uses my_feed, which has no limit parameter. Group feeds ask for
                 // FeedLimit per page.
-                string myFeedUrl = groupId == 0 ? string.Format($"{YammerURL}my_feed.json?threaded=true") : string.Format($"{YammerURL}in_group/{groupId}.json?threaded=true&limit={FeedLimit}");
+                string myFeedUrl = groupId == 0 ? $"{YammerURL}my_feed.json?threaded=true" : $"{YammerURL}in_group/{groupId}.json?threaded=true&limit={FeedLimit}";
                 if (reCall)
                 {
                     // This is the paging suffix from the caller. reCall is cleared straight away,
                     // so a later request without a new suffix fetches the first page.
-                    myFeedUrl = string.Format(myFeedUrl + Id);
+                    myFeedUrl = myFeedUrl + olderThan;
                     reCall = false;
                 }
 
@@ -291,20 +291,20 @@ namespace DallaFen
                                 // "u!" plus unpadded base64url. Trimming '=' and mapping '/' to
                                 // '_' and '+' to '-' turns standard base64 into base64url.
                                 var sharingId = $"u!{shareUrl.TrimEnd('=').Replace('/', '_').Replace('+', '-')}";
-                                string profileImageUrl = "";
+                                string attachmentUrl = "";
                                 //Get Access Token Login / Password
                                 if (string.IsNullOrEmpty(graphAccessToken))
                                     Utils.GetAccessToken(clientId, userName, password, out graphAccessToken, out errMsg, "");
 
-                                Dictionary<string, string> _graphHeaders = new Dictionary<string, string>() { { "Authorization", $"Bearer {graphAccessToken}" } };
+                                Dictionary<string, string> graphHeaders = new Dictionary<string, string>() { { "Authorization", $"Bearer {graphAccessToken}" } };
                                 // The file is saved as "{messageId}_{name}" under the current
                                 // user's folder. This keeps images from different posts with the
                                 // same name apart.
-                                if (GetDownloadItemLink($"{graphUri}{sharingId}/driveItem", item.id.ToString(), _myFeedData.meta.current_user_id.ToString(), _graphHeaders, out profileImageUrl))
+                                if (DownloadDriveItem($"{graphUri}{sharingId}/driveItem", item.id.ToString(), _myFeedData.meta.current_user_id.ToString(), graphHeaders, out attachmentUrl))
                                 {
                                     // i tracks the message's position in the filtered list, so the
                                     // URL lands on the same message being looped over.
-                                    _myFeedData.messages[i].AttachmentUrl = profileImageUrl;
+                                    _myFeedData.messages[i].AttachmentUrl = attachmentUrl;
                                 }
                             }
                         }
@@ -326,7 +326,7 @@ namespace DallaFen
         /// Asks Graph for the drive item, downloads it with its pre-authenticated downloadUrl, and
         /// returns the data feed path. Both "name" and the download URL must be present.
         /// </summary>
-        private bool GetDownloadItemLink(string uri, string feedId, string userId, Dictionary<string, string> headers, out string dataFeedPath)
+        private bool DownloadDriveItem(string uri, string feedId, string userId, Dictionary<string, string> headers, out string dataFeedPath)
         {
             dataFeedPath = null;
             try
@@ -341,15 +341,15 @@ namespace DallaFen
                         var downloadUrl = json["@microsoft.graph.downloadUrl"].Value<string>();
                         // Path.GetFileName keeps only the final name component of the item name,
                         // so it cannot point into another folder.
-                        var profileImage = $"{feedId}_" + Path.GetFileName(json["name"].Value<string>());
+                        var fileName = $"{feedId}_" + Path.GetFileName(json["name"].Value<string>());
                         if (!String.IsNullOrEmpty(downloadUrl))
                         {
-                            var pPath = Path.Combine(_filePath, userId);
-                            if (Utils.DownloadFile(downloadUrl, profileImage, pPath, ref errMsg))
+                            var folder = Path.Combine(_filePath, userId);
+                            if (Utils.DownloadFile(downloadUrl, fileName, folder, ref errMsg))
                             {
                                 // The returned path is relative to the data feed root and mirrors
                                 // the folder the file was saved into.
-                                dataFeedPath = $"{_dataFeedPath}/{userId}/{profileImage}";
+                                dataFeedPath = $"{_dataFeedPath}/{userId}/{fileName}";
                                 return true;
                             }
                         }
