@@ -142,16 +142,16 @@ namespace DallaFen
                                 result.Add("message", "No meeting exists");
                                 return result;
                             }
-                            var _LastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
+                            var newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
                             // The hash of the serialized items acts as the change marker. The
                             // client echoes it back as lastTime, and a matching value yields
                             // noChanges instead of the full list, so any change to Item's fields
                             // or their formatting alters the hash and forces one full resend.
-                            if (json.lastTime == null || _LastTime != json.lastTime.Value.ToString())
+                            if (json.lastTime == null || newLastTime != json.lastTime.Value.ToString())
                             {
                                 result.Add("model", Utils.GetProperties<Item>());
                                 result.Add("items", items);
-                                result.Add("lastTime", _LastTime);
+                                result.Add("lastTime", newLastTime);
                                 result.Add("status", "success");
                                 return result;
                             }
@@ -208,17 +208,17 @@ namespace DallaFen
         /// Builds and signs a service-account JWT, then exchanges it for an access token. Returns
         /// false with a message on any failure, leaving authToken null.
         /// </summary>
-        private bool getAccessToken(string serviceAccount, string privateKey, out GoogleAuthenticateResponse authToken, out string errorMsg)
+        private bool GetAccessToken(string serviceAccount, string privateKey, out GoogleAuthenticateResponse authToken, out string errorMsg)
         {
             try
             {
-                string Newtonsoft_Json_Web_Token_header = "{\"alg\":\"RS256\",\"typ\":\"JWT\"}",
-               jwtSignatureInput = Utils.Base64UrlEncode(Encoding.UTF8.GetBytes(Newtonsoft_Json_Web_Token_header));
-                DateTime t0 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                string jwtHeader = "{\"alg\":\"RS256\",\"typ\":\"JWT\"}",
+               jwtSignatureInput = Utils.Base64UrlEncode(Encoding.UTF8.GetBytes(jwtHeader));
+                DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 // iat is whole seconds since the Unix epoch, taken in UTC so the local time zone
                 // cannot shift it. exp is one hour later, for example iat 1700000000 gives exp
                 // 1700003600.
-                long iat = (long)Math.Floor((DateTime.UtcNow - t0).TotalSeconds);
+                long iat = (long)Math.Floor((DateTime.UtcNow - unixEpoch).TotalSeconds);
                 long exp = iat + 3600;
                 // The read-only calendar scope is requested, and aud must name the token endpoint
                 // that receives the assertion.
@@ -233,12 +233,11 @@ namespace DallaFen
                 using (RSACryptoServiceProvider rsaPrivate = CryptoUtils.DecodePrivateKey(privateKey))
                 {
 
-                    String unsignedToken = jwtSignatureInput;
                     // RS256 means an RSA signature over a SHA-256 hash of the signing input, and
                     // the header declares this algorithm.
                     String signedToken = Utils.Base64UrlEncode(
                         rsaPrivate.SignData(
-                            Encoding.UTF8.GetBytes(unsignedToken),
+                            Encoding.UTF8.GetBytes(jwtSignatureInput),
                             CryptoConfig.MapNameToOID("SHA256")
                         )
                     );
@@ -257,8 +256,7 @@ namespace DallaFen
                     authReq.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
                     string authRes = "";
 
-                    var getRes = Utils.SendRequest(HttpMethod.Get, auth_url, out authRes, out errorMsg, "application/x-www-form-urlencoded;charset=UTF-8", "application/json", null, null, null);
-                    if (getRes)
+                    if (Utils.SendRequest(HttpMethod.Get, auth_url, out authRes, out errorMsg, "application/x-www-form-urlencoded;charset=UTF-8", "application/json", null, null, null))
                     {
                         authToken = JsonConvert.DeserializeObject<GoogleAuthenticateResponse>(authRes);
                     }
@@ -306,7 +304,7 @@ namespace DallaFen
             try
             {
                 GoogleAuthenticateResponse authToken;
-                if (getAccessToken(serviceAccount, privateKey, out authToken, out errorMsg))
+                if (GetAccessToken(serviceAccount, privateKey, out authToken, out errorMsg))
                 {
                     // Calling Contains on the token requires access_token to be non-null, so
                     // authToken is checked first.
