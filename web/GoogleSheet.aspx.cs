@@ -86,16 +86,16 @@ namespace DallaFen
                         if (!string.IsNullOrEmpty(cellRange) && IsValidCellRange(cellRange))
                         {
 
-                            int[] minmaxnumValue = GetMaxRange(cellRange);
+                            int[] rowBounds = GetMaxRange(cellRange);
 
                             // GetMaxRange returns only the first and last digit runs of the range,
                             // so "B2:D40" gives [2, 40]. Rows must not run backwards, and the end
                             // row is what gets capped.
-                            if (minmaxnumValue[0]<= minmaxnumValue[1])
+                            if (rowBounds[0]<= rowBounds[1])
                             {
                                 // Rows past 100 are refused. The fallback range "A1:J100" sits
                                 // exactly at this cap and still passes.
-                                if (minmaxnumValue[1]<=100)
+                                if (rowBounds[1]<=100)
                                 {
                                     string serviceAccount = Arguments.ServiceAccount.Value;
                                     string privateKey = Arguments.PrivateKey.Value;
@@ -115,12 +115,12 @@ namespace DallaFen
                                             // The pipe character is replaced with its
                                             // percent-encoded form before the token goes into the
                                             // Authorization header.
-                                            string access_token = authToken.access_token.Replace("|", "%7C");
+                                            string accessToken = authToken.access_token.Replace("|", "%7C");
                                             // lastTime is optional. Without it, the change check
                                             // further on never reports "no changes".
                                             string lastTime = Arguments.lastTime != null ? Arguments.lastTime.Value.ToString() : "";
 
-                                            if (GetSheetData(access_token, sheetId, cellRange, sheetName, lastTime, result))
+                                            if (GetSheetData(accessToken, sheetId, cellRange, sheetName, lastTime, result))
                                             {
                                                 return result;
                                             }
@@ -199,9 +199,9 @@ namespace DallaFen
 
                     if (!string.IsNullOrEmpty(rangesData))
                     {
-                        var excelData = JsonConvert.DeserializeObject<List<string[]>>(rangesData);
+                        var sheetData = JsonConvert.DeserializeObject<List<string[]>>(rangesData);
 
-                        ProcessExcelDataForFeed(excelData, result,lastTime);
+                        ProcessSheetDataForFeed(sheetData, result,lastTime);
                         return true;
                     }
                     else
@@ -242,7 +242,7 @@ namespace DallaFen
 
         
 
-        private void ProcessExcelDataForFeed(List<string[]> data, Dictionary<string, object> result, string lastTime)
+        private void ProcessSheetDataForFeed(List<string[]> data, Dictionary<string, object> result, string lastTime)
         {
             try { 
             string columnPrefix = "column";
@@ -277,7 +277,7 @@ namespace DallaFen
             int columnNumberIndex = 1;
             foreach (var Header in headers)
             {
-                string columnPropertyName = columnPrefix + columnNumberIndex + "" ;
+                string columnPropertyName = columnPrefix + columnNumberIndex;
                 // A header is taken as a repeat when it matches an earlier name in any case. A
                 // repeated header takes the positional name instead. For example, headers "Name,
                 // name" give "name, column2".
@@ -290,8 +290,7 @@ namespace DallaFen
                     }
                     else
                     {
-                    var duplicateProperty = (columnPropertyName );
-                    model.Add(duplicateProperty[0].ToString().ToLower() + duplicateProperty.Substring(1));
+                    model.Add(columnPropertyName[0].ToString().ToLower() + columnPropertyName.Substring(1));
                 }
                     columnNumberIndex++;
             }
@@ -324,7 +323,7 @@ namespace DallaFen
                         for (int column = 0; column < columnCount; column++)      
                         {
          
-                            string columnName = columnPrefix + columnNumberIndex + "";
+                            string columnName = columnPrefix + columnNumberIndex;
                             string columnPropertyName = (string.IsNullOrEmpty(model[column]) ? columnName : char.ToLower(model[column][0]).ToString() + model[column].Substring(1));
                             // The Sheets API leaves off trailing empty cells, so a row can be
                             // shorter than columnCount. Missing cells become "".
@@ -339,7 +338,7 @@ namespace DallaFen
                             }
                             // Each item keys its values by the same names as model, in column
                             // order.
-                            dynamicItem.SetProperty(columnPropertyName, propertyValue.ToString());
+                            dynamicItem.SetProperty(columnPropertyName, propertyValue);
                             columnNumberIndex++;
                         }
                         items.Add(dynamicItem.GetProperties());
@@ -348,11 +347,11 @@ namespace DallaFen
 
                 // lastTime is a short form of the serialized items. It changes whenever any
                 // emitted cell value changes.
-                string lastTimeVal = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
+                string newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
 
                 // When the caller echoes back the previous lastTime and it still matches, only
                 // noChanges is returned, with no model or items.
-                if (!string.IsNullOrEmpty(lastTime) && lastTime == lastTimeVal)
+                if (!string.IsNullOrEmpty(lastTime) && lastTime == newLastTime)
                 {
                     result.Add("noChanges", "true");
                     result.Add("status", "success");
@@ -362,7 +361,7 @@ namespace DallaFen
                  {
                     result.Add("model", model);
                     result.Add("items", items);
-                    result.Add("lastTime", lastTimeVal);
+                    result.Add("lastTime", newLastTime);
                     result.Add("status", "success");
                 }
                 else
