@@ -153,7 +153,7 @@ namespace DallaFen
                 string url = _baseUrl + instagramPageId + "?fields=business_discovery.username(" + userId + "){media.limit(" + feedLimit + "){id,caption,media_url,like_count,comments_count,media_type,thumbnail_url,timestamp}}";
 
                 string response;
-                if (Utils.SendRequest(HttpMethod.Get, url, out response, out errMsg, null, "", reqHeaders, null, (string)null))
+                if (Utils.SendRequest(HttpMethod.Get, url, out response, out errMsg, null, "", reqHeaders, null, null))
                 {
                     var jsonResponse = JObject.Parse(response);
                     // If the response has no business_discovery media data, this throws, and the
