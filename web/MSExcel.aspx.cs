@@ -78,13 +78,12 @@ public partial class MSExcel : System.Web.UI.Page
                 dynamic obj = JObject.Parse(sr.ReadToEnd());
                 if (obj != null && Utils.ValidateJsonProperties(obj, GetInputFields(), out errMsg))
                 {
-                    int[] maxRange = new int[2];
                     // A blank CellRange falls back to A1:J100, which is the widest range the
                     // checks below allow.
                     string cellRange = string.IsNullOrEmpty(obj.CellRange.Value.Trim()) ? defaultRange : obj.CellRange.Value;
                     if (!string.IsNullOrEmpty(cellRange) && IsValidCellRange(cellRange))
                     {
-                        maxRange = GetMaxRange(cellRange);
+                        int[] maxRange = GetMaxRange(cellRange);
                         // maxRange holds the first and last row numbers found in the range, so
                         // "A1:J100" gives {1, 100}. A range whose end row is above its start row,
                         // such as "A5:B2", is rejected here.
@@ -171,9 +170,8 @@ public partial class MSExcel : System.Web.UI.Page
         errMsg = "";
         try
         {
-            Guid result;
             // A bare GUID is taken as the file id without any request.
-            if (Guid.TryParse(fileUrl, out result))
+            if (Guid.TryParse(fileUrl, out _))
             {
                 status = true;
                 fileId = fileUrl;
@@ -187,11 +185,11 @@ public partial class MSExcel : System.Web.UI.Page
             }
             else
             {
-                string eUrl = Convert.ToBase64String(Encoding.UTF8.GetBytes(fileUrl));
+                string base64Url = Convert.ToBase64String(Encoding.UTF8.GetBytes(fileUrl));
                 // Graph's shares endpoint takes the link as "u!" plus unpadded base64url, so '='
                 // padding is trimmed and '/' and '+' become '_' and '-'. For example, base64
                 // "ab+c/d==" becomes "u!ab-c_d".
-                string encodedUrl = "u!" + eUrl.TrimEnd('=').Replace('/', '_').Replace('+', '-');
+                string encodedUrl = "u!" + base64Url.TrimEnd('=').Replace('/', '_').Replace('+', '-');
                 string fileJson = "";
                 if (Utils.SendRequest(HttpMethod.Get, baseUrl + "shares/" + encodedUrl + "/driveitem", out fileJson, out errMsg, null, "", headers, null, null))
                 {
@@ -312,25 +310,25 @@ public partial class MSExcel : System.Web.UI.Page
             }
 
             List<string> columns = new List<string>();
-            int z = 1;
+            int columnNumber = 1;
             foreach (var prop in headers)
             {
 
-                string index = columnPrefix + (z);
+                string columnName = columnPrefix + columnNumber;
                 // An empty or repeated header name, in any case, is replaced by "column" plus its
                 // 1-based position. For example, headers "Name" and "name" give "name" and "column2".
                 // Every stored name has its first letter lowercased.
                 if (string.IsNullOrEmpty(columns.Find(x => x.ToLower() == prop.ToLower())))
                 {
-                    string name = string.IsNullOrEmpty(prop) ? index : prop;
+                    string name = string.IsNullOrEmpty(prop) ? columnName : prop;
                     columns.Add(char.ToLower(name[0]) + name.Substring(1));
                 }
                 else
                 {
-                    string name = index;
+                    string name = columnName;
                     columns.Add(char.ToLower(name[0]) + name.Substring(1));
                 }
-                z++;
+                columnNumber++;
             }
 
             for (int i = start; i < data.Count; i++)
@@ -350,15 +348,15 @@ public partial class MSExcel : System.Web.UI.Page
                 if (!isEmptyRow)
                 {
                     Item item = new Item();
-                     z = 1;
+                     columnNumber = 1;
                     for (int j = 0; j < maxColumnCount; j++)
                     {
-                        string index = columnPrefix + (z);
+                        string columnName = columnPrefix + columnNumber;
                         // Each row's values are keyed by the column names built above, in the same
                         // order.
-                        string key = string.IsNullOrEmpty(columns[j]) ? index : char.ToLower(columns[j][0]) + columns[j].Substring(1);
+                        string key = string.IsNullOrEmpty(columns[j]) ? columnName : char.ToLower(columns[j][0]) + columns[j].Substring(1);
                         item.SetProperty(key, data[i][j]); // Add the value to the current row
-                        z++;
+                        columnNumber++;
 
                     }
                     items.Add(item.GetProperties());
@@ -367,8 +365,8 @@ public partial class MSExcel : System.Web.UI.Page
             }
             // lastTime is a short representation of the serialized items, not a clock value.
             // Matching the value the caller sent back means the rows are unchanged.
-            string newTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
-            if (!string.IsNullOrEmpty(lastTime) && lastTime == newTime)
+            string newLastTime = Utils.GetShortRepresentation(JsonConvert.SerializeObject(items));
+            if (!string.IsNullOrEmpty(lastTime) && lastTime == newLastTime)
             {
                 // When nothing has changed, no items are returned, only the noChanges flag.
                 result.Add("noChanges", "true");
@@ -385,7 +383,7 @@ public partial class MSExcel : System.Web.UI.Page
                 {
                     result.Add("model", columns);
                     result.Add("items", items);
-                    result.Add("lastTime", newTime);
+                    result.Add("lastTime", newLastTime);
                     result.Add("status", "success");
 
                 }
