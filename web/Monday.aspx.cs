@@ -131,10 +131,10 @@ namespace DallaFen
                 }
 
                 string pattern = @"boards/(\d+)";
-                var boardIdSplit = Regex.Match(url, pattern);
-                if (boardIdSplit.Success && long.TryParse(boardIdSplit.Groups[1].Value, out long boardIdextracted))
+                var boardIdMatch = Regex.Match(url, pattern);
+                if (boardIdMatch.Success && long.TryParse(boardIdMatch.Groups[1].Value, out long extractedBoardId))
                 {
-                    boardid = boardIdextracted.ToString();
+                    boardid = extractedBoardId.ToString();
                     return true;
                 }
                 errMsg = "Please check for url or board id";
@@ -153,7 +153,7 @@ namespace DallaFen
             try
             {
                 string query = @"query{ boards(ids: " + boardId + ") {groups {id title}}}";
-                string rawResponse = SendGraphQLRequestAsync(query, apiKey);
+                string rawResponse = SendGraphQLRequest(query, apiKey);
                 if (rawResponse == null)
                 {
                     errMsg = "No record found!";
@@ -196,25 +196,25 @@ namespace DallaFen
             result = new Dictionary<string, object>();
             try
             {
-                // The triple backslash puts \" into this C# string. Once SendGraphQLRequestAsync
+                // The triple backslash puts \" into this C# string. Once SendGraphQLRequest
                 // wraps the query in a JSON string literal, that decodes to a plain quote around
                 // the group id. Writing a bare quote here would end the JSON string early.
                 string itemsQuery = @"query{boards(ids: " + boardid + ") {groups(ids: \\\"" + groupid + "\\\") {items_page (limit:" + ItemLimit + "){items {name creator{name} column_values{...on StatusValue  {label_style{color}}...on LastUpdatedValue {updater{name}}... on BoardRelationValue {display_value}} column_values {type text column {type title}}}}}}}";
-                string gitemRawData = SendGraphQLRequestAsync(itemsQuery, apiKey);
-                if (gitemRawData != null)
+                string itemsRawData = SendGraphQLRequest(itemsQuery, apiKey);
+                if (itemsRawData != null)
                 {
-                    var responseJson = JObject.Parse(gitemRawData);
-                    // If there is no group or no items_page, item is null and the cast below
+                    var responseJson = JObject.Parse(itemsRawData);
+                    // If there is no group or no items_page, items is null and the cast below
                     // throws. The catch then reports the exception message.
-                    var item = responseJson["data"]?["boards"]?[0]?["groups"]?[0]?["items_page"]["items"];
+                    var items = responseJson["data"]?["boards"]?[0]?["groups"]?[0]?["items_page"]["items"];
                     // A group with no items gives an empty feed.
-                    if (((JArray)item).Count > 0)
+                    if (((JArray)items).Count > 0)
                     {
                         var propertyName = new List<string> { "Name" };
                         var groupItems = new List<dynamic>();
                         // Columns of these types are left out both of the model and of each item's
                         // values. Both loops check this same set, so their positions stay in step.
-                        var unphotableColumn = new HashSet<string>
+                        var skippedColumnTypes = new HashSet<string>
                         {
                             "formula",
                             "file",
@@ -226,49 +226,48 @@ namespace DallaFen
                             "button",
                             "board_relation",
                             "doc",
-                            "color_picker",
                         };
                         // The feed model is built from the first item's columns only. Every later
                         // item is read against this list by position, so the column order must be
                         // the same for all items in the group.
-                        var columnValues = item[0]?["column_values"];
-                        foreach (var dynamicColumnName in columnValues)
+                        var columnValues = items[0]?["column_values"];
+                        foreach (var columnValue in columnValues)
                         {
-                            string type = dynamicColumnName["column"]["type"].ToString();
-                            if (!unphotableColumn.Contains(type))
+                            string type = columnValue["column"]["type"].ToString();
+                            if (!skippedColumnTypes.Contains(type))
                             {
                                 // The model gets one entry per kept column, plus one extra for
                                 // status, last_updated and creation_log. The item loop below
                                 // advances colCount by one extra step for exactly those three
                                 // types.
-                                propertyName.Add(dynamicColumnName["column"]["title"].ToString());
-                                if (dynamicColumnName["column"]["type"].ToString() == "status")
+                                propertyName.Add(columnValue["column"]["title"].ToString());
+                                if (columnValue["column"]["type"].ToString() == "status")
                                 {
-                                    propertyName.Add(dynamicColumnName["column"]["title"] + "_status_path");
+                                    propertyName.Add(columnValue["column"]["title"] + "_status_path");
                                 }
-                                if (dynamicColumnName["column"]["type"].ToString() == "last_updated")
+                                if (columnValue["column"]["type"].ToString() == "last_updated")
                                 {
                                     propertyName.Add("Last Updater");
                                 }
-                                if (dynamicColumnName["column"]["type"].ToString() == "creation_log")
+                                if (columnValue["column"]["type"].ToString() == "creation_log")
                                 {
                                     propertyName.Add("Creator");
                                 }
                             }
                         }
 
-                        foreach (var i in item)
+                        foreach (var item in items)
                         {
-                            Item product = new Item();
-                            string name = i["name"].ToString();
+                            Item row = new Item();
+                            string name = item["name"].ToString();
                             string creator = string.Empty;
                             // The creator text is read from the item rather than from the column,
                             // and is only written when a creation_log column is present.
-                            if (!string.IsNullOrEmpty(i["creator"].ToString()) && i["creator"]["name"] != null && !string.IsNullOrEmpty(i["creator"]["name"].ToString()))
-                                creator = i["creator"]["name"].ToString();
-                            var columns = i["column_values"];
+                            if (!string.IsNullOrEmpty(item["creator"].ToString()) && item["creator"]["name"] != null && !string.IsNullOrEmpty(item["creator"]["name"].ToString()))
+                                creator = item["creator"]["name"].ToString();
+                            var columns = item["column_values"];
 
-                            product.SetProperty<string>(propertyName[0], name);
+                            row.SetProperty<string>(propertyName[0], name);
                             // Index 0 is the "Name" entry, so column values start at 1. For
                             // example, with columns [status, date], the model is Name, Status,
                             // Status_status_path, Date, and the date value lands at index 3.
@@ -276,7 +275,7 @@ namespace DallaFen
                             foreach (var column in columns)
                             {
                                 string type = column["type"].ToString();
-                                if (!unphotableColumn.Contains(type))
+                                if (!skippedColumnTypes.Contains(type))
                                 {
                                     if (type == "last_updated")
                                     {
@@ -284,20 +283,20 @@ namespace DallaFen
                                         // UTC" suffix has been removed. Any other layout throws,
                                         // and the catch in this method then fails the whole feed.
                                         DateTime updatedTime = DateTime.ParseExact((column["text"]).ToString().Replace(" UTC", ""), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-                                        product.SetProperty<string>(propertyName[colCount], updatedTime.ToString(Utils.feedDateTimeFormat));
+                                        row.SetProperty<string>(propertyName[colCount], updatedTime.ToString(Utils.feedDateTimeFormat));
                                         colCount += 1;
-                                        product.SetProperty<string>(propertyName[colCount], (column["updater"]["name"]).ToString());
+                                        row.SetProperty<string>(propertyName[colCount], (column["updater"]["name"]).ToString());
                                     }
                                     else if (type == "date")
                                     {
-                                        product.SetProperty<string>(propertyName[colCount], string.IsNullOrEmpty(column["text"].ToString()) ? "" : Convert.ToDateTime(column["text"]).ToString(Utils.feedDateFormat));
+                                        row.SetProperty<string>(propertyName[colCount], string.IsNullOrEmpty(column["text"].ToString()) ? "" : Convert.ToDateTime(column["text"]).ToString(Utils.feedDateFormat));
                                     }
                                     else if (type == "creation_log")
                                     {
                                         DateTime createdTime = DateTime.ParseExact((column["text"]).ToString().Replace(" UTC", ""), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-                                        product.SetProperty<string>(propertyName[colCount], createdTime.ToString(Utils.feedDateTimeFormat));
+                                        row.SetProperty<string>(propertyName[colCount], createdTime.ToString(Utils.feedDateTimeFormat));
                                         colCount += 1;
-                                        product.SetProperty<string>(propertyName[colCount], creator);
+                                        row.SetProperty<string>(propertyName[colCount], creator);
                                     }
                                     else if (type == "timeline" && !string.IsNullOrEmpty(column["text"].ToString()))
                                     {
@@ -307,21 +306,21 @@ namespace DallaFen
                                         var dateArray = (column["text"]).ToString().Replace(" - ", ",").Split(',');
                                         DateTime starttime = DateTime.ParseExact(dateArray[0], "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                                         DateTime endtime = DateTime.ParseExact(dateArray[1], "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                                        product.SetProperty<string>(propertyName[colCount], starttime.ToString(Utils.feedDateFormat) + " - " + endtime.ToString(Utils.feedDateFormat));
+                                        row.SetProperty<string>(propertyName[colCount], starttime.ToString(Utils.feedDateFormat) + " - " + endtime.ToString(Utils.feedDateFormat));
                                     }
                                     else if (type == "board_relation" && !string.IsNullOrEmpty(column["display_value"].ToString()))
                                     {
-                                        product.SetProperty<string>(propertyName[colCount], column["display_value"].ToString());
+                                        row.SetProperty<string>(propertyName[colCount], column["display_value"].ToString());
                                     }
                                     else if (type == "checkbox")
                                     {
                                         // A checkbox becomes "true" when its text is not empty and
                                         // "false" when it is empty.
-                                        product.SetProperty<string>(propertyName[colCount], string.IsNullOrEmpty(column["text"].ToString()) ? "false" : "true");
+                                        row.SetProperty<string>(propertyName[colCount], string.IsNullOrEmpty(column["text"].ToString()) ? "false" : "true");
                                     }
                                     else
                                     {
-                                        product.SetProperty<string>(propertyName[colCount], column["text"].ToString());
+                                        row.SetProperty<string>(propertyName[colCount], column["text"].ToString());
                                     }
 
                                     // A status column takes two model slots: the label text and,
@@ -333,23 +332,20 @@ namespace DallaFen
                                         colCount += 1;
                                         var statusColor = column["label_style"]["color"].ToString().Replace("#", "");
 
-                                        if (DownloadStatusImage(column["label_style"]["color"].ToString(), statusColor))
+                                        if (CreateStatusImage(column["label_style"]["color"].ToString(), statusColor))
                                         {
-                                            product.SetProperty<string>(propertyName[colCount], _dataFeedPath + "/" + statusColor + ".png");
+                                            row.SetProperty<string>(propertyName[colCount], _dataFeedPath + "/" + statusColor + ".png");
                                         }
                                     }
                                     colCount += 1;
                                 }
                             }
 
-                            groupItems.Add(product.GetProperties());
+                            groupItems.Add(row.GetProperties());
 
                         }
                         if (groupItems.Count > 0)
                         {
-                            // This value is not used. GetFeeds computes its own short
-                            // representation over the whole result.
-                            var modelString = Utils.GetShortRepresentation(JsonConvert.SerializeObject(groupItems));
                             result.Add("model", propertyName);
                             result.Add("items", groupItems);
                             return true;
@@ -372,7 +368,7 @@ namespace DallaFen
             }
         }
 
-        private bool DownloadStatusImage(string hexColor, string hexColorName)
+        private bool CreateStatusImage(string hexColor, string hexColorName)
         {
             try
             {
@@ -412,7 +408,7 @@ namespace DallaFen
 
         }
 
-        private string SendGraphQLRequestAsync(string query, string apiKey)
+        private string SendGraphQLRequest(string query, string apiKey)
         {
             try
             {
@@ -439,8 +435,7 @@ namespace DallaFen
 
                     if (response.IsSuccessStatusCode)
                     {
-                        string responseBody = response.Content.ReadAsStringAsync().Result;
-                        return responseBody;
+                        return response.Content.ReadAsStringAsync().Result;
                     }
                     else
                     {
