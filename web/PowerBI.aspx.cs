@@ -97,18 +97,17 @@ namespace DallaFen
                         reportId = data.ReportURL.Value.Split(new string[] { "/" + reportType + "/" }, StringSplitOptions.None)[1].Split(reportType == "reports" ? '/' : '?')[0];
                         var isLocalReport = data.ReportURL.Value.Contains("/me/");
 
-                        string rGroupID = isLocalReport ? "MyWorkspace" : data.ReportURL.Value.Split(new string[] { "/groups/" }, StringSplitOptions.None)[1].Split('/')[0];
+                        string groupId = isLocalReport ? "MyWorkspace" : data.ReportURL.Value.Split(new string[] { "/groups/" }, StringSplitOptions.None)[1].Split('/')[0];
                         bool isPaginatedReportFlag = data.ReportURL.Value.Contains("rdlreports");
 
-                        var powerBiURL = isLocalReport ? apiUrl + "v1.0/myorg/" : apiUrl + "v1.0/myorg/groups/" + rGroupID + "/";
-                        // For paginated reports this carries the page number (default "1"), not a
-                        // time; it becomes the PageNumber argument and part of snapshot file
-                        // names.
-                        string lastModifiedTime = isPaginatedReportFlag ? string.IsNullOrEmpty(data.PageNumber.Value) ? "1" : data.PageNumber.Value : "";
+                        var powerBiURL = isLocalReport ? apiUrl + "v1.0/myorg/" : apiUrl + "v1.0/myorg/groups/" + groupId + "/";
+                        // For paginated reports the page number (default "1"); it becomes part of
+                        // snapshot file names.
+                        string pageNumber = isPaginatedReportFlag ? string.IsNullOrEmpty(data.PageNumber.Value) ? "1" : data.PageNumber.Value : "";
                         // Both values end up in file-name patterns under the data path, so
                         // separators, invalid characters and ".." are rejected before any file
                         // access.
-                        if (!IsValidFileNamePart(reportId) || !IsValidFileNamePart(lastModifiedTime))
+                        if (!IsValidFileNamePart(reportId) || !IsValidFileNamePart(pageNumber))
                         {
                             result.Add("message", Utils.LimitErrMessageCount("Invalid report URL or page number."));
                             return result;
@@ -132,14 +131,14 @@ namespace DallaFen
                                 // a fresh token is requested with the stored credentials below.
                                 if (!Utils.IsTokenExpired(authToken))
                                 {
-                                    return GetReportById(authToken, rGroupID, items, reportId, lastModifiedTime, isPaginatedReportFlag, powerBiURL, (string)data.lastTime, out status, out statusMessage);
+                                    return GetReportById(authToken, groupId, items, reportId, pageNumber, isPaginatedReportFlag, powerBiURL, (string)data.lastTime, out status, out statusMessage);
                                 }
                             }
 
                         }
                         if ((Utils.GetAccessToken(data.ClientId.Value, data.Login.Value, data.Password.Value, out authToken, out errMsg, "https://analysis.windows.net/powerbi/api/.default")))
                         {
-                            return GetReportById(authToken, rGroupID, items, reportId, lastModifiedTime, isPaginatedReportFlag, powerBiURL, (string)data.lastTime, out status, out statusMessage);
+                            return GetReportById(authToken, groupId, items, reportId, pageNumber, isPaginatedReportFlag, powerBiURL, (string)data.lastTime, out status, out statusMessage);
                         }
                         else
                         {
@@ -172,7 +171,7 @@ namespace DallaFen
             }
         }
 
-        private Dictionary<string, object> GetReportById(string accessToken, string workspaceId, List<Item> items, string reportId, string PageNumber, bool isPaginatedReportFlag, string powerBiURL, string lastModifiedTime, out bool status, out string statusMessage)
+        private Dictionary<string, object> GetReportById(string accessToken, string workspaceId, List<Item> items, string reportId, string pageNumber, bool isPaginatedReportFlag, string powerBiURL, string lastTime, out bool status, out string statusMessage)
         {
             status = false;
             statusMessage = string.Empty;
@@ -206,15 +205,15 @@ namespace DallaFen
 
                     string fileEndDateTime;
                     string reportPath = "";
-                    if (!Directory.Exists(Path.Combine(path)))
+                    if (!Directory.Exists(path))
                     {
-                        Directory.CreateDirectory(Path.Combine(path));
+                        Directory.CreateDirectory(path);
                     }
                     // Picks the newest snapshot for this report, or for this report and page, by
                     // creation time; the name check below rejects ids that only share a prefix.
-                    var file1 = string.IsNullOrEmpty(PageNumber) ? Directory.GetFiles(Path.Combine(path), reportId + "*").OrderByDescending(d => new FileInfo(d).CreationTime).FirstOrDefault() :
-                                                                   Directory.GetFiles(Path.Combine(path), reportId + "_" + PageNumber + "*").OrderByDescending(d => new FileInfo(d).CreationTime).FirstOrDefault();
-                    FileInfo file = string.IsNullOrEmpty(file1) ? null : new FileInfo(file1);
+                    var newestSnapshot = string.IsNullOrEmpty(pageNumber) ? Directory.GetFiles(path, reportId + "*").OrderByDescending(d => new FileInfo(d).CreationTime).FirstOrDefault() :
+                                                                   Directory.GetFiles(path, reportId + "_" + pageNumber + "*").OrderByDescending(d => new FileInfo(d).CreationTime).FirstOrDefault();
+                    FileInfo file = string.IsNullOrEmpty(newestSnapshot) ? null : new FileInfo(newestSnapshot);
 
                     if (file != null && file.Name.Split('_')[0] == reportId)
                     {
@@ -225,7 +224,7 @@ namespace DallaFen
                     {
                         // With no snapshot yet, the embedded placeholder PNG is written as
                         // Default.png and served until a real capture exists.
-                        reportPath = Path.Combine(path + "/Default.png");
+                        reportPath = path + "/Default.png";
                         File.WriteAllBytes(reportPath, Convert.FromBase64String(base64Image));
                         reportPath = DataFeedPath + "/" + "Default.png";
                     }
@@ -236,33 +235,32 @@ namespace DallaFen
                     bool fileExists = false;
                     string refreshCount = "";
                     List<RefreshList> refreshLists = new List<RefreshList>();
-                    GetDatasetRefresh(datasetReportId, reportDataSetId, reportFormat, powerBiURL, headers, isPaginatedReportFlag, PageNumber, out status, out statusMessage, out fileEndDateTime, out fileExists, out refreshLists);
+                    GetDatasetRefresh(datasetReportId, reportDataSetId, reportFormat, powerBiURL, headers, isPaginatedReportFlag, pageNumber, out status, out statusMessage, out fileEndDateTime, out fileExists, out refreshLists);
                     // Paginated reports proceed even when the refresh history call failed, since
                     // no refresh gates their export.
                     if (status || reportType == "rdlreports")
                     {
 
                         var tokenExpiredTime = "";
-                        var randString = "";
+                        var embedToken = "";
                         var embedDetail = new List<string>();
                         // Non-paginated snapshots are named after the latest refresh end time, so
                         // a new refresh yields a new file name and triggers a new capture.
                         string imagesPath = Path.Combine(path, reportId + "_" + fileEndDateTime + ".png");
                         if (reportType != "rdlreports")
                         {
-                            if (lastModifiedTime != null)
+                            if (lastTime != null)
                             {
                                 // Parts after '(' are the embed token and its expiry ticks; a
                                 // lastTime without two '(' makes these indexes throw into the
                                 // outer catch.
-                                var lastFlagArray = lastModifiedTime.Split(new char[] { '(' });
-                                randString = lastFlagArray[1];
-                                tokenExpiredTime = lastFlagArray[2];
+                                var lastTimeParts = lastTime.Split(new char[] { '(' });
+                                embedToken = lastTimeParts[1];
+                                tokenExpiredTime = lastTimeParts[2];
                                 var currentTimeTick = DateTime.UtcNow.Ticks;
-                                // 600000000 ticks is 60 seconds: the embed token is regenerated
-                                // once the current time is less than a minute before the stored
-                                // expiry.
-                                if (((currentTimeTick + 600000000) > Convert.ToInt64(tokenExpiredTime)))
+                                // The embed token is regenerated once the current time is less
+                                // than a minute before the stored expiry.
+                                if (((currentTimeTick + TimeSpan.TicksPerMinute) > Convert.ToInt64(tokenExpiredTime)))
                                 {
                                     embedDetail = GetEmbedConfig(accessToken, workspaceId == "MyWorkspace" ? Guid.Empty : Guid.Parse(workspaceId), Guid.Parse(reportId));
                                     if (embedDetail == null)
@@ -270,11 +268,11 @@ namespace DallaFen
                                         result.Add("message", Utils.LimitErrMessageCount("Unable to generate embedded token"));
                                         return result;
                                     }
-                                    randString = embedDetail[1];
+                                    embedToken = embedDetail[1];
                                     tokenExpiredTime = embedDetail[2];
 
                                 }
-                                else { embedDetail.Add(embedUrl.ToString()); embedDetail.Add(randString); }
+                                else { embedDetail.Add(embedUrl.ToString()); embedDetail.Add(embedToken); }
                             }
                             else
                             {
@@ -284,7 +282,7 @@ namespace DallaFen
                                     result.Add("message", Utils.LimitErrMessageCount("Unable to generate embedded token"));
                                     return result;
                                 }
-                                randString = embedDetail[1];
+                                embedToken = embedDetail[1];
                                 tokenExpiredTime = embedDetail[2];
                             }
                         }
@@ -301,16 +299,16 @@ namespace DallaFen
                         // lastTime is
                         // "refreshKey_reportKey_count_encryptedToken(embedToken(expiryTicks"; both
                         // short keys must match for the feed to count as unchanged.
-                        if ((lastModifiedTime != null) && (refreshKey == lastModifiedTime.Split('_')[0]) && (reportKey == lastModifiedTime.Split('_')[1]))
+                        if ((lastTime != null) && (refreshKey == lastTime.Split('_')[0]) && (reportKey == lastTime.Split('_')[1]))
                         {
                             // Note the branches: a matching refresh count returns items with a
                             // count of 0 in lastTime, so the next call with the same keys sees a
                             // mismatch and answers noChanges.
-                            if (lastModifiedTime.Split('_')[2] == refreshCount)
+                            if (lastTime.Split('_')[2] == refreshCount)
                             {
                                 result.Add("model", Utils.GetProperties<Item>());
                                 result.Add("items", items);
-                                result.Add("lastTime", refreshKey + "_" + reportKey + "_0_" + CryptoUtils.Encrypt(accessToken) + "(" + randString + "(" + tokenExpiredTime);
+                                result.Add("lastTime", refreshKey + "_" + reportKey + "_0_" + CryptoUtils.Encrypt(accessToken) + "(" + embedToken + "(" + tokenExpiredTime);
                                 return result;
                             }
                             else
@@ -330,18 +328,18 @@ namespace DallaFen
 
                             result.Add("model", Utils.GetProperties<Item>());
                             result.Add("items", items);
-                            var filePath = Path.Combine(path, "Log_" + reportId + ".json");
+                            var filePath = Path.Combine(path, logFileName + reportId + ".json");
                             if (File.Exists(filePath))
                             {
-                                var jsonText = File.ReadAllText(filePath).ToString();
+                                var jsonText = File.ReadAllText(filePath);
                                 result.Add("logs", new Dictionary<string, object>() { { "DEBUG", jsonText } });
                             }
                             if (!string.IsNullOrEmpty(refreshKey))
                             {
-                                result.Add("lastTime", refreshKey + "_" + reportKey + "_" + refreshCount + "_" + CryptoUtils.Encrypt(accessToken) + "(" + randString + "(" + tokenExpiredTime);
+                                result.Add("lastTime", refreshKey + "_" + reportKey + "_" + refreshCount + "_" + CryptoUtils.Encrypt(accessToken) + "(" + embedToken + "(" + tokenExpiredTime);
 
                             }
-                            else { result.Add("lastTime", "__0_" + CryptoUtils.Encrypt(accessToken) + "(" + randString + "(" + tokenExpiredTime); }
+                            else { result.Add("lastTime", "__0_" + CryptoUtils.Encrypt(accessToken) + "(" + embedToken + "(" + tokenExpiredTime); }
 
                             result.Add("status", "success");
                             // Capture runs in the background after the response is built;
@@ -349,7 +347,7 @@ namespace DallaFen
                             // their names hold ticks, not refresh times.
                             if (!(File.Exists(imagesPath)) || reportType == "rdlreports")
                             {
-                                Task.Run(() => GetReportFile(reportId, PageNumber, isPaginatedReportFlag, powerBiURL, headers,
+                                Task.Run(() => GetReportFile(reportId, pageNumber, isPaginatedReportFlag, powerBiURL, headers,
                                     items, fileExists, reportFormat, fileEndDateTime, accessToken, workspaceId
                                     , embedDetail));
                             }
@@ -416,22 +414,21 @@ namespace DallaFen
             try
             {
                 string returnData;
-                var result = Utils.SendRequest(HttpMethod.Get, uri, out returnData, out errMsg, null, content: "", headers, null, null);
-                if (result)
+                if (Utils.SendRequest(HttpMethod.Get, uri, out returnData, out errMsg, null, content: "", headers, null, null))
                 {
                     var res = JObject.Parse(returnData);
                     if (reportType == "dashboards")
                     {
-                        JToken id = res["value"];
+                        JToken tiles = res["value"];
                         // Exactly one tile is required so that a single report, dataset and embed
                         // URL can be taken from it.
-                        if (((JArray)id).Count == 1)
+                        if (((JArray)tiles).Count == 1)
                         {
 
-                            report_id = id[0]["reportId"]?.ToString();
-                            embedUrl = id[0]["embedUrl"]?.ToString();
-                            dataset_id = id[0]["datasetId"]?.ToString();
-                            report_name = id[0]["title"]?.ToString();
+                            report_id = tiles[0]["reportId"]?.ToString();
+                            embedUrl = tiles[0]["embedUrl"]?.ToString();
+                            dataset_id = tiles[0]["datasetId"]?.ToString();
+                            report_name = tiles[0]["title"]?.ToString();
                             isvalid = true;
                         }
                         else { isvalid = false; errMsg = "Only one report is allowed per dashboard."; }
@@ -463,7 +460,7 @@ namespace DallaFen
             try
             {
                 string uri = string.Format("{0}reports/{1}/ExportTo", powerBiURL, reportid);
-                var settings1 = new
+                var paginatedExportSettings = new
                 {
                     format = "IMAGE",
                     paginatedReportConfiguration = new
@@ -471,7 +468,7 @@ namespace DallaFen
                         formatSettings = new { OutputFormat = "PNG", StartPage = pageNumber, EndPage = pageNumber }
                     }
                 };
-                var settings2 = new
+                var reportExportSettings = new
                 {
                     format = "PNG",
                     powerBIReportConfiguration = new { locale = "en-us" }
@@ -486,13 +483,12 @@ namespace DallaFen
 
                 if (!string.IsNullOrEmpty(reportid))
                 {
-                    var body = isPaginatedReportFlag ? JsonConvert.SerializeObject(settings1) : JsonConvert.SerializeObject(settings2);
+                    var body = isPaginatedReportFlag ? JsonConvert.SerializeObject(paginatedExportSettings) : JsonConvert.SerializeObject(reportExportSettings);
 
                     using (var client = new HttpClient())
                     {
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", headers["Authorization"].Replace("Bearer ", ""));
                         HttpResponseMessage response = client.PostAsync(uri, new StringContent(body, System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
-                        var exportResponseError = response.Content.ReadAsStringAsync().Result.ToString();
 
                         if (response.IsSuccessStatusCode)
                         {
@@ -505,7 +501,7 @@ namespace DallaFen
                                 if (!string.IsNullOrEmpty(exportId))
                                 {
 
-                                    if ((await CheckreportStatusAsync(reportid, powerBiURL, headers, exportId)))
+                                    if ((await CheckReportStatusAsync(reportid, powerBiURL, headers, exportId)))
                                     {
                                         WriteReport(reportid, powerBiURL, headers, exportId, fileName, pageNumber);
                                         return;
@@ -533,7 +529,7 @@ namespace DallaFen
 
         }
 
-        private async Task<bool> CheckreportStatusAsync(string reportId, string powerBiURL, Dictionary<string, string> headers, string exportId, int count = 0)
+        private async Task<bool> CheckReportStatusAsync(string reportId, string powerBiURL, Dictionary<string, string> headers, string exportId, int count = 0)
         {
             try
             {
@@ -547,19 +543,18 @@ namespace DallaFen
 
                 string uri = powerBiURL + "reports" + "/" + reportId + "/" + "exports" + "/" + exportId;
                 string returnData;
-                var result = Utils.SendRequest(HttpMethod.Get, uri, out returnData, out errMsg, null, content: "", headers, null, null);
-                if (result)
+                if (Utils.SendRequest(HttpMethod.Get, uri, out returnData, out errMsg, null, content: "", headers, null, null))
                 {
                     dynamic res = JsonConvert.DeserializeObject(returnData);
-                    var job_status = res.GetValue("status").ToString();
+                    var jobStatus = res.GetValue("status").ToString();
                     // Any status other than these or Succeeded, including failure, ends polling
                     // with false.
-                    if ((job_status == "Running") || (job_status == "NotStarted"))
+                    if ((jobStatus == "Running") || (jobStatus == "NotStarted"))
                     {
                         await Task.Delay(reportTimeInterval);
-                        return await CheckreportStatusAsync(reportId, powerBiURL, headers, exportId, count + 1);
+                        return await CheckReportStatusAsync(reportId, powerBiURL, headers, exportId, count + 1);
                     }
-                    else if (job_status == "Succeeded")
+                    else if (jobStatus == "Succeeded")
                     {
                         return true;
                     }
@@ -650,7 +645,7 @@ namespace DallaFen
         }
 
         private void GetDatasetRefresh(string reportid, string datasetId, string reportFormat, string powerBiURL, Dictionary<string, string> headers, bool isPaginatedReportFlag,
-            string PageNumber, out bool refreshStatus, out string errorMessage, out string fileDateTime, out bool fileExists, out List<RefreshList> refreshLists)
+            string pageNumber, out bool refreshStatus, out string errorMessage, out string fileDateTime, out bool fileExists, out List<RefreshList> refreshLists)
         {
             errorMessage = "";
             refreshStatus = false;
@@ -662,8 +657,7 @@ namespace DallaFen
             try
             {
                 string returnData;
-                var result = Utils.SendRequest(HttpMethod.Get, uri, out returnData, out errMsg, null, content: "", headers, null, null);
-                if (result)
+                if (Utils.SendRequest(HttpMethod.Get, uri, out returnData, out errMsg, null, content: "", headers, null, null))
                 {
                     refreshStatus = true;
                     dynamic res = JsonConvert.DeserializeObject(returnData);
@@ -673,14 +667,14 @@ namespace DallaFen
                     fileDateTime = (refreshLists.Count > 0) ? ((DateTimeOffset)refreshLists.OrderByDescending(x => x.endTime).ToList()[0].endTime).ToUnixTimeSeconds().ToString() : "1";
                     // FirstOrDefault relies on the service listing refreshes newest first to pick
                     // the latest completed one.
-                    var value = (refreshLists == null ? null : refreshLists.FirstOrDefault(x => x.status == "Completed"));
+                    var lastCompleted = (refreshLists == null ? null : refreshLists.FirstOrDefault(x => x.status == "Completed"));
 
-                    if (value != null)
+                    if (lastCompleted != null)
                     {
-                        var reportUnixTimeSeconds = ((DateTimeOffset)value.endTime).ToUnixTimeSeconds();
+                        var reportUnixTimeSeconds = ((DateTimeOffset)lastCompleted.endTime).ToUnixTimeSeconds();
                         fileDateTime = reportUnixTimeSeconds.ToString();
-                        string util_fileDateTime = isPaginatedReportFlag ? PageNumber : fileDateTime;
-                        if (File.Exists(path + "\\" + reportid + "_" + util_fileDateTime + reportFormat))
+                        string snapshotName = isPaginatedReportFlag ? pageNumber : fileDateTime;
+                        if (File.Exists(path + "\\" + reportid + "_" + snapshotName + reportFormat))
                         {
                             errorMessage = errMsg;
                             fileExists = true;
