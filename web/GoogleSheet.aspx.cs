@@ -306,7 +306,7 @@ namespace DallaFen
                     {
                         for (int column = 0; column < columnCount; column++) 
                         {
-                            if (column < data[row].Length && !string.IsNullOrEmpty(data[row][column]) && !string.IsNullOrWhiteSpace(data[row][column]))
+                            if (column < data[row].Length && !string.IsNullOrWhiteSpace(data[row][column]))
                             {
                                 isEmpty = false;
                                 break;

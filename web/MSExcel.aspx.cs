@@ -338,7 +338,7 @@ public partial class MSExcel : System.Web.UI.Page
                 {
                     // A row is skipped only when every cell within the counted columns is empty or
                     // whitespace.
-                    if (!string.IsNullOrEmpty(data[i][j]) && !string.IsNullOrWhiteSpace(data[i][j]))
+                    if (!string.IsNullOrWhiteSpace(data[i][j]))
                     {
                         isEmptyRow = false;
                         break;
