@@ -158,10 +158,11 @@ namespace DallaFen
                                 // ignored.
                                 if (obj["attachments"]?["media_keys"] != null && !string.IsNullOrEmpty(obj["attachments"]["media_keys"][0].ToString()))
                                 {
-                                    mediatype = tweetObj["includes"]?["media"]?.SingleOrDefault(x => x["media_key"].ToString() == obj["attachments"]["media_keys"][0].ToString())?["type"]?.ToString() ?? "";
-                                    if (mediatype.ToLower() == "photo" && tweetObj["includes"] != null && tweetObj["includes"]["media"] != null)
+                                    var media = tweetObj["includes"]?["media"]?.SingleOrDefault(x => x["media_key"].ToString() == obj["attachments"]["media_keys"][0].ToString());
+                                    mediatype = media?["type"]?.ToString() ?? "";
+                                    if (mediatype.ToLower() == "photo")
                                     {
-                                        var imageFileURL = tweetObj["includes"]["media"].SingleOrDefault(x => x["media_key"].ToString() == obj["attachments"]["media_keys"][0].ToString())["url"].ToString();
+                                        var imageFileURL = media["url"].ToString();
                                         filename = Utils.GetFilenameFromUrl(imageFileURL);
                                         Utils.DownloadFile(imageFileURL, filename, path, ref errorMsg);
                                         attachmentUrl = DataFeedPath + "/" + filename;
